@@ -1,0 +1,16 @@
+using System;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+
+
+namespace NorraNo.Layouts.NorraNo
+{
+    public class PageListItemsSite : LayoutsPageBase
+    {
+        #region Event Handlers
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace NorraNo.Layouts.NorraNo
+{
+    using System.Web;
+    using System.Web.UI;
+    using System.Web.UI.WebControls;
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.WebControls;
+
+
+    public class PageWorkflowParameters : LayoutsPageBase
+    {
+        protected UserControl UserControlMain1;
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            
+        }
+    }
+}

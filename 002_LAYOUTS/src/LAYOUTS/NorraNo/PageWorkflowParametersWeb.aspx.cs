@@ -1,0 +1,19 @@
+namespace NorraNo.Layouts.NorraNo
+{
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.WebControls;
+    using System;
+    using System.Web.UI;
+    using System.Web.UI.WebControls;
+    
+    public class PageWorkflowParametersWeb : LayoutsPageBase
+    {
+        protected global::System.Web.UI.UserControl UserControlMain1;
+        
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            
+        }
+    }
+
+}

@@ -1,0 +1,10 @@
+namespace NorraNo
+{
+    public enum ListItemsType
+    {
+        Undefined,
+        All,
+        One,
+        CamlQuery
+    }
+}

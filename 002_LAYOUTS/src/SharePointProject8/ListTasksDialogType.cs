@@ -1,0 +1,10 @@
+namespace NorraNo
+{
+    public enum ListDialogType
+    {
+        New,
+        Edit,
+        Disp,
+        Error
+    }
+}

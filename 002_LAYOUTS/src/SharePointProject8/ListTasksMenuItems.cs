@@ -1,0 +1,9 @@
+namespace NorraNo
+{
+    public enum ListTasksMenuItems
+    {
+        Run_now,
+        Enable,
+        Disable
+    }
+}

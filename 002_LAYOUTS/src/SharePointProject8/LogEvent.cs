@@ -1,0 +1,10 @@
+namespace NorraNo
+{
+    public enum LogEvent
+    {
+        Started,
+        Restarted,
+        Error,
+        Completed
+    }
+}

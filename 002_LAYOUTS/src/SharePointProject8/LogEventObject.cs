@@ -1,0 +1,8 @@
+namespace NorraNo
+{
+    public enum LogEventObject
+    {
+        Task,
+        Workflow
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorraNo
+{
+    public enum LogLevel
+    {
+        Minimal,
+        Normal,
+        Detailed
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace NorraNo
+{
+    public enum WorkflowType
+    {
+        Site,
+        List
+    }
+}
