@@ -153,7 +153,7 @@ namespace My
             else
             {
                 var tmp2 = TryParse<ListItemsType>(tmp[0]);
-                listItemsType = tmp2 == null ? ListItemsType.CAML : tmp2.Value;
+                listItemsType = tmp2 == null ? ListItemsType.CamlQuery : tmp2.Value;
                 selectedListItemId = TryParse<int>(tmp[1]);
                 camlQuery = ConvertFromBase64(tmp[2]);
             }
@@ -245,7 +245,33 @@ namespace My
         }
         public static string ConvertAccountEntitiesToXmlAccountsInfo(PickerEntity[] accounts)
         {
-            return "";
+            return ArrayToString(
+                accounts
+                    .Select(pickerEntity =>
+                        new
+                        {
+                            pickerEntity = pickerEntity,
+                            displayName = pickerEntity.DisplayText
+                        })
+                    .Select(e =>
+                        new
+                        {
+                            entity = e,
+                            name = ToString(e.pickerEntity.EntityData["AccountName"])
+                        })
+                    .Select(e =>
+                        new
+                        {
+                            account = e,
+                            principalType = ToString(e.entity.pickerEntity.EntityData["PrincipalType"])
+                        })
+                    .Select(e =>
+                        "<pc:Person>" +
+                            "<pc:DisplayName>" + System.Security.SecurityElement.Escape(e.account.entity.displayName) + "</pc:DisplayName>" +
+                            "<pc:AccountId>" + System.Security.SecurityElement.Escape(e.account.name) + "</pc:AccountId>" +
+                            "<pc:AccountType>" + System.Security.SecurityElement.Escape(e.principalType) + "</pc:AccountType>" +
+                        "</pc:Person>"
+                        ).ToArray(), "");
         }
 
         public static string ConvertInstalledProductNamesToStringValue(string[] productNames)
@@ -406,13 +432,13 @@ namespace My
 
                                     var spList = GetList(spWeb, spListGuid);
                                     var spListItem = GetListItem(spList, spListItemId);
-                                    var listTasksMenuItem = (bool)spListItem["enabled"] ? ListTasksMenuItems.Record : ListTasksMenuItems.Task;
+                                    var listTasksMenuItem = (bool)spListItem["enabled"] ? ListTasksMenuItems.Disable : ListTasksMenuItems.Enable;
                                     var spContentTypeName = ToString(listTasksMenuItem);
                                     var spContentType = spList.ContentTypes.Cast<SPContentType>().Where(it => it.Name == spContentTypeName).FirstOrDefault();
                                     if (spContentType == null)
                                         throw new Exception("spContentType == null");
 
-                                    Threading.List.ItemUpdate(ref spListItem, new ValuesGroup<string, object>() { mVal1 = "ContentTypeId", mVal2 = spContentType.Id });
+                                    Threading.List.ItemUpdate(ref spListItem, new[] { new ValuesGroup<string, object>() { mVal1 = "ContentTypeId", mVal2 = spContentType.Id } });
                                 }
                                 catch (Exception er)
                                 {

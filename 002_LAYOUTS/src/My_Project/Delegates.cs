@@ -2,24 +2,13 @@ using System;
 using Microsoft.SharePoint;
 using System.Xml.XPath;
 using Microsoft.SharePoint.Administration;
-using Microsoft.Web.CommandUI;
-using Microsoft.Office.Word.Server.Service;
-using Microsoft.Office.Word.Server.Conversions;
-using System.Windows.Forms;
-using System.Data.SqlClient;
-using System.Data.Odbc;
 using System.Web;
 using System.Security.Principal;
 using System.Web.UI;
-using Microsoft.SharePoint.Security;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.Utilities;
-using System.ServiceModel.Web;
-using System.ServiceModel;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.ApplicationPages.ClientPickerDialog;
 namespace System
 {
     public delegate void Action();

@@ -85,7 +85,7 @@ namespace NorraNo
                             var logEventAndStartTimeAndStepIndex = logEventsAndStartTimesAndStepIndexes[i];
                             My.LogEvent? logEvent = logEventAndStartTimeAndStepIndex.mVal1;
                             if (logEvent ==
-                                  My.LogEvent.Initiated ||
+                                  My.LogEvent.Started ||
                                 logEvent ==
                                   My.LogEvent.Restarted)
                             {
@@ -236,7 +236,7 @@ namespace NorraNo
                     if (isFirstStart)
                     {
                         My.LogEvent? logEvent = logEventAndStartTimeAndStepIndex.mVal1;
-                        if (logEvent == My.LogEvent.Initiated ||
+                        if (logEvent == My.LogEvent.Started ||
                             logEvent == My.LogEvent.Restarted)
                         {
                             result.Add(new My.ValuesGroup<int, int?, My.TaskSchedulePoreType>()
@@ -316,7 +316,7 @@ namespace NorraNo
                         My.Shared.LogOSWriteInformation(string.Format("Checking for overdue."));
                         // Start one time, if was not legacy statuses (Initiated, Restarted) and start time has overdue.
                         bool isOverdue = false;
-                        if (logEventAndStartTimeAndStepIndex.mVal1 != My.LogEvent.Initiated &&
+                        if (logEventAndStartTimeAndStepIndex.mVal1 != My.LogEvent.Started &&
                             logEventAndStartTimeAndStepIndex.mVal1 != My.LogEvent.Restarted)
                         {
                             bool is_controlsEnabled = false;
@@ -587,7 +587,7 @@ namespace NorraNo
                     try
                     {
                         My.Shared.LogOSWriteInformation(string.Format("Set run statuswith time."));
-                        My.LogEvent logEvent = startStepIndex < 0 ? My.LogEvent.Initiated : My.LogEvent.Restarted;
+                        My.LogEvent logEvent = startStepIndex < 0 ? My.LogEvent.Started : My.LogEvent.Restarted;
                         My.Shared.SetRunStatusWithTime(siteGuid, webTaskLogsPropertiesGuid,
                             listsLevel, spListItemTaskId, scheduleTimeIndex,
                             0, logEvent, (logEvent + " (" + DateTime.Now.ToString() + ")"), pageLogsUrl);
@@ -1402,7 +1402,7 @@ namespace NorraNo
                 it[My.Consts.ListTaskInstances.mColumnTaskName] = taskName;
                 it[My.Consts.ListTaskInstances.mColumnStartTimeTicks] = DateTime.Now.Ticks;
                 it[My.Consts.ListTaskInstances.mColumnStartTime] = DateTime.Now;
-                it[My.Consts.ListTaskInstances.mColumnStartType] = (scheduleTimeIndex == null) ? My.ListTaskInstancesStartType.Manual : My.ListTaskInstancesStartType.Automatic;
+                it[My.Consts.ListTaskInstances.mColumnStartType] = (scheduleTimeIndex == null) ? My.ListTaskInstancesStartType.Manual : My.ListTaskInstancesStartType.Scheduled;
                 it[My.Consts.ListTaskInstances.mColumnStatus] = My.ListTaskInstancesStatus.Execution;
             });
         }

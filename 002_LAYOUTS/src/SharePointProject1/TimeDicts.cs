@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace NorraNo
+namespace My
 {
     public static class TimeDicts
     {

@@ -5,23 +5,16 @@ using System.Threading;
 
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.DirectoryServices;
 using System.Web;
 using System.Xml.XPath;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Administration.WorkflowServices;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.ApplicationPages;
-using Microsoft.SharePoint.ApplicationPages.ClientPickerDialog;
-using Microsoft.Office.Word.Server.Conversions;
 
-using Microsoft.SharePoint.Administration.Health;
 
 namespace NorraNo
 {

@@ -3,7 +3,6 @@ using System.Security.Permissions;
 using System.Web;
 using System.Web.UI;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;

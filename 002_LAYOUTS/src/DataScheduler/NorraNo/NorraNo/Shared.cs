@@ -467,7 +467,7 @@ namespace My
                 var it_mVal1_GetFields = it_mVal1.GetFields(Consts.mBindingFlagsAll)
                     .Select(it_ => new { it = it_, propertyName = it_.Name })
                     .Select(a => new { it = a.it, propertyValue = Shared.ToString(a.it.GetValue(null)) })
-                    .Select(a => new { propertyName = a.it.propertyName, propertyValue = a.propertyValue })
+                    .Select(a => new { propertyName = a.it.Name, propertyValue = a.propertyValue })
                     .ToArray();
                 var it_mVal2 = it.mVal2;
                 var it_mVal3 = it.mVal3;
@@ -535,6 +535,23 @@ namespace My
         public static void ListsAdd(SPWeb spWeb, ValuesGroup<string, string, Guid>[] pairsListTitleListTemplateNameFeatureGuid)
         {
             ListsAddDelete(spWeb, pairsListTitleListTemplateNameFeatureGuid, (true));
+        }
+
+        public static ValuesGroup<string, object>[] GetListItemValues(SPListItem spListItem)
+        {
+            return spListItem.ParentList.Fields.Cast<SPField>().Select(it => new ValuesGroup<string, object>() { mVal1 = it.StaticName, mVal2 = spListItem[it.Id] }).ToArray();
+        }
+
+        public static void ListItemSave(SPWeb spWeb, string listTitle, int? spListItemId, ValuesGroup<string, object>[] fieldNameValuePairs)
+        {
+            var spList = GetList(spWeb, listTitle);
+            if (spListItemId == null)
+            {
+                Threading.List.ItemAdd(ref spList, fieldNameValuePairs);
+                return;
+            }
+            var spListItem = GetListItem(spList, spListItemId.Value);
+            Threading.List.ItemUpdate(ref spListItem, fieldNameValuePairs);
         }
 	}
 }

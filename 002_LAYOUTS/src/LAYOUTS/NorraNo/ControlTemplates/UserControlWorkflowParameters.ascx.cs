@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using My;
 
 
 namespace NorraNo.ControlTemplates.NorraNo
 {
+    using My;
+
     public class UserControlWorkflowParameters : My.UserControlWithCheckRightsAndAdditionalProperties
     {
         protected Table Table1;

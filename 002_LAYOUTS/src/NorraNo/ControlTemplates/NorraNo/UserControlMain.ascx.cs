@@ -45,9 +45,9 @@ namespace NorraNo.ControlTemplates.NorraNo
 
           if (listItems.Length > 0)
           {
-            if (hpsCustomAction == My.ListTasksMenuItems.Run)
+            if (hpsCustomAction == My.ListTasksMenuItems.Run_now)
             {
-              SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString(spListItem["Title"]));
+              SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString(spListItem["Title"]), null, null);
             }
             else if (hpsCustomAction == My.ListTasksMenuItems.Enable ||
                      hpsCustomAction == My.ListTasksMenuItems.Disable)

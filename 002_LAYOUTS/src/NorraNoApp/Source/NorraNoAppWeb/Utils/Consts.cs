@@ -12,7 +12,7 @@ using System.Web.UI.WebControls;
 
 namespace My
 {
-    public static class Consts
+    public static partial class Consts
     {
         private const string mListDefinitionNamePrefix = "LD";
         public const string mWorkflowParametersCstToday = "[today]";
