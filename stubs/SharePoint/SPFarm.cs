@@ -42,7 +42,7 @@ namespace Microsoft.SharePoint.Administration
         {
             get
             {
-                var path = Environment.GetEnvironmentVariable(FarmDescription.mSetting);
+                var path = Settings.Get(FarmDescription.mSetting);
                 lock (Store.Sync)
                 {
                     if (path != mLocalPath)
@@ -50,11 +50,14 @@ namespace Microsoft.SharePoint.Administration
                         mLocalPath = path;
                         mLocal = null;
                         mLocal = string.IsNullOrEmpty(path) || !System.IO.File.Exists(path) ? null : FarmDescription.Load(path);
+                        if (mLocal != null) FarmDescription.Activate(mLocal);
                     }
                     return mLocal;
                 }
             }
         }
+
+        internal System.Xml.XmlElement mDescription;
 
         public SPTimerService TimerService { get; }
         public SPWebService WebService { get; }
@@ -140,7 +143,11 @@ namespace Microsoft.SharePoint.Administration
         internal List<SPWebConfigModification> mAppliedWebConfigModifications = new List<SPWebConfigModification>();
         private readonly Uri mUrl;
 
-        internal SPWebApplication(string name, string url, SPWebService service) : base(name, service) { mUrl = new Uri(url.TrimEnd('/') + "/"); }
+        internal SPWebApplication(string name, string url, SPWebService service) : base(name, service)
+        {
+            mUrl = new Uri(url.TrimEnd('/') + "/");
+            Features = new SPFeatureCollection(this);
+        }
 
         public static SPWebApplication Lookup(Uri requestUri)
         {
@@ -160,6 +167,7 @@ namespace Microsoft.SharePoint.Administration
         public SPWebService WebService { get { return (SPWebService)Parent; } }
         public virtual bool IsAdministrationWebApplication { get { return false; } }
         public SPPersistedObjectCollection<SPJobDefinition> JobDefinitions { get; } = new SPPersistedObjectCollection<SPJobDefinition>();
+        public SPFeatureCollection Features { get; }
         public Collection<SPWebConfigModification> WebConfigModifications { get; } = new Collection<SPWebConfigModification>();
         public SPSiteCollection Sites { get { lock (Store.Sync) return new SPSiteCollection(mSites.ToArray()); } }
 

@@ -65,12 +65,16 @@ namespace Microsoft.SharePoint
         // Stored rows: field internal name -> value. Folders are rows too.
         internal readonly List<Dictionary<string, object>> mRows = new List<Dictionary<string, object>>();
         internal int mLastId;
+        internal readonly int mTemplateType;
 
-        internal SPList(SPWeb web, string title, SPListTemplate template)
+        internal SPList(SPWeb web, string title, SPListTemplate template) : this(web, title, template, "Lists/" + title) { }
+
+        internal SPList(SPWeb web, string title, SPListTemplate template, string rootFolderUrl)
         {
             ParentWeb = web;
             Title = title;
-            RootFolderUrl = "Lists/" + title;
+            mTemplateType = template == null ? 100 : template.Type;
+            RootFolderUrl = rootFolderUrl;
             Fields = new SPFieldCollection(this);
             Views = new SPViewCollection(this);
             ContentTypes = new SPContentTypeCollection();
@@ -110,7 +114,7 @@ namespace Microsoft.SharePoint
                     viewFields.Add(fieldRef.GetAttribute("Name"));
                 var query = view.SelectSingleNode("*[local-name()='Query']");
                 var rowLimit = view.SelectSingleNode("*[local-name()='RowLimit']");
-                Views.Add(view.GetAttribute("DisplayName"), viewFields, query == null ? "" : query.InnerXml,
+                Views.Add(view.GetAttribute("DisplayName"), viewFields, query == null ? "" : query.InnerXml.Replace(" xmlns=\"" + doc.DocumentElement.NamespaceURI + "\"", ""),
                     rowLimit == null ? 100u : uint.Parse(rowLimit.InnerText), true, view.GetAttribute("DefaultView") == "TRUE");
             }
         }

@@ -26,6 +26,8 @@ namespace Microsoft.SharePoint
         internal readonly List<SPWeb> Webs = new List<SPWeb>();
         internal readonly List<SPUser> Users = new List<SPUser>();
         internal SPFeatureCollection Features;
+        internal readonly List<SPListTemplate> ListTemplates = new List<SPListTemplate>();
+        internal readonly List<SPUserCustomAction> CustomActions = new List<SPUserCustomAction>();
     }
 
     public class SPSite : IDisposable
@@ -64,7 +66,9 @@ namespace Microsoft.SharePoint
             data.Features = new SPFeatureCollection(null);
             lock (Store.Sync)
             {
-                data.Webs.Add(new SPWeb(data, data.Url, title));
+                var rootWeb = new SPWeb(data, data.Url, title);
+                data.Webs.Add(rootWeb);
+                rootWeb.Lists.mLists.Add(new SPList(rootWeb, "Web Part Gallery", null, "_catalogs/wp"));
                 webApplication.mSites.Add(data);
             }
             data.Features.mParent = new SPSite(data, null);
@@ -94,7 +98,6 @@ namespace Microsoft.SharePoint
             Title = title;
             Lists = new SPListCollection(this);
             Features = new SPFeatureCollection(this);
-            ListTemplates = new SPListTemplateCollection();
             Properties = new SPPropertyBag();
             RegionalSettings = new SPRegionalSettings();
         }
@@ -107,7 +110,11 @@ namespace Microsoft.SharePoint
         public SPSite Site { get { return new SPSite(mSite, null); } }
         public SPListCollection Lists { get; }
         public SPFeatureCollection Features { get; }
-        public SPListTemplateCollection ListTemplates { get; }
+        internal readonly List<SPListTemplate> mListTemplates = new List<SPListTemplate>();
+        internal readonly List<SPUserCustomAction> mCustomActions = new List<SPUserCustomAction>();
+
+        // The web's list templates and its site collection's.
+        public SPListTemplateCollection ListTemplates { get { lock (Store.Sync) return new SPListTemplateCollection(mListTemplates.Concat(mSite.ListTemplates).ToArray()); } }
         public SPPropertyBag Properties { get; }
         public SPRegionalSettings RegionalSettings { get; }
         public string Theme { get; set; } = "";

@@ -1,12 +1,13 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using My;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace NorraNo.Features.InstallerWebApplication
 {
+    using My;
+
     /// <summary>
     /// This class handles events raised during feature activation, deactivation, installation, uninstallation, and upgrade.
     /// </summary>
