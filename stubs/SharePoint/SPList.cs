@@ -137,10 +137,11 @@ namespace Microsoft.SharePoint
         public SPListItemCollection Items { get { return new SPListItemCollection(this, Rows(false, null)); } }
         public SPListItemCollection Folders { get { return new SPListItemCollection(this, Rows(true, null)); } }
 
+        // The items and folders directly in the query's folder (the root folder when it names none), as SharePoint's default scope.
         public SPListItemCollection GetItems(SPQuery query)
         {
-            var folderUrl = query.Folder == null ? null : ParentWeb.WebRelative(query.Folder.ServerRelativeUrl);
-            var rows = Rows(null, row => folderUrl == null || string.Equals(ToFolderUrl(row), folderUrl, StringComparison.OrdinalIgnoreCase));
+            var folderUrl = query.Folder == null ? RootFolderUrl : ParentWeb.WebRelative(query.Folder.ServerRelativeUrl);
+            var rows = Rows(null, row => string.Equals(ToFolderUrl(row), folderUrl, StringComparison.OrdinalIgnoreCase));
             return new SPListItemCollection(this, Caml.Apply(this, rows, query.Query));
         }
 
@@ -177,7 +178,7 @@ namespace Microsoft.SharePoint
                 if (!values.ContainsKey("ID"))
                 {
                     values["ID"] = ++mLastId;
-                    values["Created"] = now;
+                    if (!values.ContainsKey("Created")) values["Created"] = now;
                     values["Author"] = userValue;
                     if (!values.ContainsKey("ContentTypeId") && ContentTypes.Count > 0) values["ContentTypeId"] = ContentTypes[0].Id;
                     mRows.Add(values);

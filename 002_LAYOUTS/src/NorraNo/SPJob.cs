@@ -42,6 +42,8 @@ namespace NorraNo
             {
                 Guid siteGuid = spSite.ID;
                 Guid webTaskLogsPropertiesGuid = spWebTaskLogsProperties.ID;
+                bool isFirstStart = !mFirstExecuted[listsLevel].Keys.Contains(webTaskLogsPropertiesGuid) ||
+                    !mFirstExecuted[listsLevel][webTaskLogsPropertiesGuid];
 
                 if (!mFirstExecuted[listsLevel].Keys.Contains(webTaskLogsPropertiesGuid) ||
                     !mFirstExecuted[listsLevel][webTaskLogsPropertiesGuid])
@@ -111,9 +113,6 @@ namespace NorraNo
                 {
                     string taskName = pair.taskName;
                     SPListItem taskListItem = pair.spListItem;
-
-                    bool isFirstStart = !mFirstExecuted[listsLevel].Keys.Contains(webTaskLogsPropertiesGuid) ||
-                        !mFirstExecuted[listsLevel][webTaskLogsPropertiesGuid];
 
                     My.Shared.LogOSWriteInformation(string.Format("Checking if task is running."));
                     My.ValuesGroup<int, int?, My.TaskSchedulePoreType>[] scheduleTimeIndexesAnsStartStepIndexesAndPoreTypes;
