@@ -91,7 +91,7 @@ namespace Microsoft.SharePoint
         private static void LoadList(SPList list, XmlElement element)
         {
             foreach (XmlElement field in element.SelectNodes("Field"))
-                list.Fields.AddFieldAsXml(field.OuterXml);
+                list.DefaultView.ViewFields.Add(list.Fields.AddFieldAsXml(field.OuterXml));
             foreach (XmlElement contentType in element.SelectNodes("ContentType"))
             {
                 var spContentType = new SPContentType(new SPContentTypeId(contentType.GetAttribute("ID")), contentType.GetAttribute("Name"), list);

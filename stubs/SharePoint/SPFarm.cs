@@ -42,7 +42,7 @@ namespace Microsoft.SharePoint.Administration
         {
             get
             {
-                var path = Settings.Get(FarmDescription.mSetting);
+                var path = Settings.GetPath(FarmDescription.mSetting);
                 lock (Store.Sync)
                 {
                     if (path != mLocalPath)

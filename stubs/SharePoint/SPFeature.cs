@@ -28,7 +28,7 @@ namespace Microsoft.SharePoint
 
         internal static string FeaturesFolder
         {
-            get { return Settings.Get("SHAREPOINT_FEATURES") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TEMPLATE", "FEATURES"); }
+            get { return Settings.GetPath("SHAREPOINT_FEATURES") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TEMPLATE", "FEATURES"); }
         }
 
         internal static SPFeatureDefinition[] All()

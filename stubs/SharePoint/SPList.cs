@@ -66,6 +66,8 @@ namespace Microsoft.SharePoint
         internal readonly List<Dictionary<string, object>> mRows = new List<Dictionary<string, object>>();
         internal int mLastId;
         internal readonly int mTemplateType;
+        // The web parts (assembly, type name) that the schema's forms host, by form URL.
+        internal readonly Dictionary<string, string[][]> mFormWebParts = new Dictionary<string, string[][]>(StringComparer.OrdinalIgnoreCase);
 
         internal SPList(SPWeb web, string title, SPListTemplate template) : this(web, title, template, "Lists/" + title) { }
 
@@ -107,6 +109,13 @@ namespace Microsoft.SharePoint
                 ContentTypes.Add(new SPContentType(new SPContentTypeId(contentType.GetAttribute("ID")), contentType.GetAttribute("Name"), this));
                 ContentTypesEnabled = true;
             }
+            foreach (XmlElement form in doc.SelectNodes("//*[local-name()='Forms']/*[local-name()='Form']"))
+                mFormWebParts[form.GetAttribute("Url")] = form.SelectNodes(".//*[local-name()='AllUsersWebPart']").Cast<XmlElement>().Select(it =>
+                {
+                    var webPart = new XmlDocument();
+                    webPart.LoadXml(it.InnerText);
+                    return new[] { webPart.DocumentElement["Assembly"].InnerText, webPart.DocumentElement["TypeName"].InnerText };
+                }).ToArray();
             foreach (XmlElement view in doc.SelectNodes("//*[local-name()='Views']/*[local-name()='View']"))
             {
                 var viewFields = new StringCollection();
@@ -462,6 +471,7 @@ namespace Microsoft.SharePoint
             foreach (var name in mNames) copy.Add(name);
             return copy;
         }
+        internal void Add(string name) { if (!mNames.Contains(name)) mNames.Add(name); }
         public IEnumerator GetEnumerator() { return ((IEnumerable)mNames).GetEnumerator(); }
     }
 

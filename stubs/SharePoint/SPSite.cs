@@ -182,6 +182,18 @@ namespace Microsoft.SharePoint
         public void Update() { }
         public void Dispose() { }
 
+        // The item menu's custom actions (EditControlBlock) registered for the item's content type or the list's template.
+        internal SPUserCustomAction[] CustomActionsFor(SPList list, SPListItem item)
+        {
+            var contentType = item.ContentType;
+            lock (Store.Sync)
+                return mCustomActions.Concat(mSite.CustomActions).Where(it => it.Location == "EditControlBlock" &&
+                    (it.RegistrationType == SPUserCustomActionRegistrationType.List && it.RegistrationId == list.mTemplateType.ToString() ||
+                     it.RegistrationType == SPUserCustomActionRegistrationType.ContentType && contentType != null &&
+                     contentType.Id.ToString().StartsWith(it.RegistrationId, StringComparison.OrdinalIgnoreCase)))
+                    .OrderBy(it => it.Sequence).ToArray();
+        }
+
         internal string WebRelative(string url)
         {
             var path = url ?? "";

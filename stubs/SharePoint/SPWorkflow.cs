@@ -114,6 +114,12 @@ namespace Microsoft.SharePoint.Workflow
             }
         }
 
+        internal static SPWorkflow Find(Guid instanceId)
+        {
+            lock (Store.Sync)
+                return mInstances.Values.SelectMany(it => it.Values).SelectMany(it => it).FirstOrDefault(it => it.InstanceId == instanceId);
+        }
+
         public SPWorkflow StartWorkflow(SPListItem item, SPWorkflowAssociation association, string eventData, bool isAutoStart)
         {
             if (!association.Enabled) throw new SPException("The workflow association " + association.Name + " is not enabled.");

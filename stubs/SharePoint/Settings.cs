@@ -13,5 +13,12 @@ namespace Microsoft.SharePoint
             if (string.IsNullOrEmpty(value)) value = ConfigurationManager.AppSettings[name];
             return string.IsNullOrEmpty(value) ? null : value;
         }
+
+        // A path setting; a relative path is taken from the host's base directory (the web root).
+        internal static string GetPath(string name)
+        {
+            var value = Get(name);
+            return value == null ? null : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value);
+        }
     }
 }
