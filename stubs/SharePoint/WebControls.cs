@@ -281,10 +281,23 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public string Qualifier { get { return ID; } }
 
-        // A hidden web part renders nothing (the stand-in has no web part zones).
+        // The stand-in has no web part zones: a hidden web part is not shown, a shown one renders its contents
+        // (Mono's WebPart rendering is not implemented), and it builds its controls on load as a zone would.
+        public override bool Hidden
+        {
+            get { return base.Hidden; }
+            set { base.Hidden = value; Visible = !value; }
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            EnsureChildControls();
+            base.OnLoad(e);
+        }
+
         protected override void Render(HtmlTextWriter writer)
         {
-            if (!Hidden) base.Render(writer);
+            RenderContents(writer);
         }
     }
 

@@ -98,7 +98,7 @@ namespace NorraNo.Tests
         {
             var info = My.Shared.GetWorkflowAssociationPropertiesInfo(
                 "<WorkflowConfig><Template BaseID=\"{1}\" ContentTypeID=\"0x0108\" />" +
-                "<Initiation><Parameters>" +
+                "<Initiation><Fields><Field Name=\"count\" DisplayName=\"Count\" Type=\"Choice\" Format=\"Dropdown\"><Default>2</Default><CHOICES><CHOICE>1</CHOICE><CHOICE>2</CHOICE></CHOICES></Field></Fields><Parameters>" +
                 "<Parameter Name=\"comment\" Type=\"System.String\" DisplayName=\"Comment\" />" +
                 "<Parameter Name=\"count\" Type=\"System.Double\" />" +
                 "<Parameter Name=\"noType\" />" +
@@ -106,7 +106,12 @@ namespace NorraNo.Tests
             Assert.Equal("0x0108", info.mContentTypeId);
             Assert.Equal(new[] { "comment", "count" }, info.mWorkflowAssociationParameterInfos.Select(it => it.mName).ToArray());
             Assert.Equal("Comment", info.mWorkflowAssociationParameterInfos[0].mDisplayName);
-            Assert.Equal("System.Double", info.mWorkflowAssociationParameterInfos[1].mValueType);
+            var count = info.mWorkflowAssociationParameterInfos[1];
+            Assert.Equal("System.Double", count.mValueType);
+            Assert.Equal("Choice", count.mType);
+            Assert.Equal("Count", count.mDisplayName);
+            Assert.Equal("2", count.mDefaultValue.mVal2);
+            Assert.Equal(new[] { "1", "2" }, count.mChoices.Select(it => it.mVal2).ToArray());
 
             var none = My.Shared.GetWorkflowAssociationPropertiesInfo((string)null);
             Assert.Equal("", none.mContentTypeId);

@@ -177,7 +177,9 @@ namespace My
                     new
                     {
                         nodeParameter = xmlNodeParameter,
-                        attributesNames = xmlNodeParameter.Attributes.Cast<XmlAttribute>().Select(it2 => it2.Name).ToArray()
+                        attributesNames = xmlNodeParameter.Attributes.Cast<XmlAttribute>().Select(it2 => it2.Name).ToArray(),
+                        // The parameter's field (Initiation/Fields) describes its input.
+                        nodeField = xmlNodesFields.FirstOrDefault(it2 => it2.Attributes != null && it2.Attributes["Name"] != null && xmlNodeParameter.Attributes["Name"] != null && it2.Attributes["Name"].Value == xmlNodeParameter.Attributes["Name"].Value) ?? xmlNodeParameter
                     }
                 )
                 .Where(a => a.attributesNames.Contains("Name") && a.attributesNames.Contains("Type"))
@@ -190,15 +192,15 @@ namespace My
                         pair2 =
                             new
                         	{
-                                type =         a.nodeParameter.Attributes["Type"].Value,
+                                type =         a.nodeField.Attributes["Type"].Value,
                                 displayName =
-                                	a.attributesNames.Contains("DisplayName") ?
-                                		a.nodeParameter.Attributes["DisplayName"].Value :
+                                	a.nodeField.Attributes["DisplayName"] != null ?
+                                		a.nodeField.Attributes["DisplayName"].Value :
                                         "",
                                 // Default value
-                                defaultValue = funcGetDefaultValue(a.nodeParameter),
+                                defaultValue = funcGetDefaultValue(a.nodeField),
                                 // Choices
-                                choices =       funcGetChoices(a.nodeParameter),
+                                choices =       funcGetChoices(a.nodeField),
                                 // Sharepoint people group id
                                 sharepointPeopleGroupId =
                                 	a.attributesNames.Contains("SPGroupID") ?

@@ -243,6 +243,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     TableRow tableRow = new TableRow();
                     RadioButton radioButton = new RadioButton()
                     {
+                        ID = "rbnListItem" + spListItem.ID,
                         GroupName = "grp1"
                     };
                     radioButton.Attributes["onclick"] = "RadioButton_Clicked(" + spListItem.ID +");return false;";
