@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace NorraNo.Tests
@@ -9,6 +12,7 @@ namespace NorraNo.Tests
     public class ExampleSiteTests
     {
         private const string mTasks = "/Lists/HarePoint%20Workflow%20Scheduler%20Tasks%20Site";
+        private const string mNew = mTasks + "/NewForm.aspx";
         private readonly ExampleSite mSite;
 
         public ExampleSiteTests(ExampleSite site) { mSite = site; }
@@ -52,6 +56,109 @@ namespace NorraNo.Tests
         {
             Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"/_layouts/NorraNo/NorraNo.css\" />", mSite.Get("/_layouts/NorraNo/PageLogsSite.aspx").html);
             Assert.DoesNotContain("NorraNo.css", mSite.Get("/Lists/Orders/AllItems.aspx").html);
+        }
+    
+        // A control's postback (a list's change, a button's click) as a browser sends it.
+        private string PostBack(string path, string html, string id, string value, Dictionary<string, string> fields = null)
+        {
+            var name = ExampleSite.Name(html, id);
+            var values = fields ?? new Dictionary<string, string>();
+            values[name] = value;
+            if (!html.Contains("type=\"submit\" name=\"" + name + "\"")) { values["__EVENTTARGET"] = name; values["__EVENTARGUMENT"] = ""; }
+            return mSite.PostBack(path, html, values).html;
+        }
+
+        // The task editor's New form with the workflow and a periodicity chosen and one start time added.
+        private string NewTask(string workflow)
+        {
+            var html = mSite.Get(mNew).html;
+            html = PostBack(mNew, html, "cmbWorkFlowAssociations", workflow);
+            html = PostBack(mNew, html, "cmbPeriodicity", "Day");
+            return PostBack(mNew, html, "btnAddTime", "Add");
+        }
+
+        private string SaveTask(string html, string name)
+        {
+            return PostBack(mNew, html, "btnSave", "Save", new Dictionary<string, string> { { ExampleSite.Name(html, "txtTaskName"), name } });
+        }
+
+        private static string StaticVariablesGuid(string html)
+        {
+            return Regex.Match(html, "hidStaticVariablesGuid\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void NewTaskIsSavedWithItsColumnsAndAnEmptyNameIsNot()
+        {
+            var html = NewTask("Review");
+            var empty = SaveTask(html, "");
+            Assert.Contains("Task name can&#39;t be empty.", empty.Replace("'", "&#39;"));
+
+            var view = SaveTask(html, "nightly review");
+            Assert.Contains("nightly review", view);
+            var edit = mSite.Get(mTasks + "/EditForm.aspx?ID=" + Regex.Match(view, "<td class=\"ms-vb2\">nightly review</td>.*?DispForm.aspx\\?ID=(\\d+)").Groups[1].Value).html;
+            Assert.Contains("value=\"nightly review\"", edit);
+            Assert.Contains("<option selected=\"selected\" value=\"Review\">", edit);
+            Assert.Contains("<option selected=\"selected\" value=\"Day\">", edit);
+        }
+
+        [Fact]
+        public void PickerSaveSetsTheEditorsItemAndParametersSaveSetsTheEventData()
+        {
+            var html = NewTask("Review");
+            html = PostBack(mNew, html, "rbnListItemsOne", "rbnListItemsOne");
+            var picker = "/_layouts/NorraNo/PageListItemsSite.aspx?StaticVariablesGuid=" + StaticVariablesGuid(html);
+            var page = mSite.Get(picker).html;
+            Assert.Contains("Order 2", page);
+            Assert.Contains("Item not selected.", PostBack(picker, page, "btnSave", "OK"));
+            page = mSite.PostBack(picker, page, new Dictionary<string, string> { { "__EVENTTARGET", "__Page" }, { "__EVENTARGUMENT", "radioButtonId=2" } }).html;
+            PostBack(picker, page, "btnSave", "OK");
+
+            var parameters = "/_layouts/NorraNo/PageWorkflowParametersSite.aspx?StaticVariablesGuid=" + StaticVariablesGuid(html);
+            page = mSite.Get(parameters).html;
+            Assert.Contains("Priority", page);
+            var comment = Regex.Match(page, "<textarea[^>]*name=\"([^\"]*)\"").Groups[1].Value;
+            PostBack(parameters, page, "btnSave", "OK", new Dictionary<string, string> { { System.Web.HttpUtility.HtmlDecode(comment), "check the totals" } });
+
+            html = mSite.PostBack(mNew, html, new Dictionary<string, string> { { "__EVENTTARGET", "" }, { "__EVENTARGUMENT", "" } }).html;
+            Assert.Contains("Order 2", html);
+            var view = SaveTask(html, "picked task");
+            var display = mSite.Get(mTasks + "/DispForm.aspx?ID=" + Regex.Match(view, "<td class=\"ms-vb2\">picked task</td>.*?DispForm.aspx\\?ID=(\\d+)").Groups[1].Value).html;
+            Assert.Contains("Order 2", display);
+            Assert.Contains("check the totals", display);
+        }
+
+        [Fact]
+        public void DisableActionChangesTheTasksEnabledValueAndContentType()
+        {
+            var view = SaveTask(NewTask("Archive"), "archive task");
+            var row = Regex.Match(view, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">archive task</td>.*?</tr>").Value;
+            Assert.Contains(">Disable</a>", row);
+            var disable = Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=Disable[^']*)'\\)").Groups[1].Value;
+            var answer = mSite.Get(System.Web.HttpUtility.HtmlDecode(disable).Replace("\\u0026", "&"));
+            Assert.StartsWith(mSite.mUrl + mTasks + "/AllItems.aspx", answer.html);
+
+            row = Regex.Match(mSite.Get(mTasks + "/AllItems.aspx").html, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">archive task</td>.*?</tr>").Value;
+            Assert.Contains("<td class=\"ms-vb2\">No</td>", row);
+            Assert.Contains(">Enable</a>", row);
+            Assert.DoesNotContain(">Disable</a>", row);
+        }
+
+        [Fact]
+        public void LogsPageListsOnlyTheLinesInTheDateRange()
+        {
+            var view = SaveTask(NewTask("Review"), "logged task");
+            var row = Regex.Match(view, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">logged task</td>.*?</tr>").Value;
+            mSite.Get(System.Web.HttpUtility.HtmlDecode(Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=Run_now[^']*)'\\)").Groups[1].Value).Replace("\\u0026", "&"));
+            const string page = "/_layouts/NorraNo/PageLogsSite.aspx";
+            var html = mSite.Get(page).html;
+            for (var i = 0; i < 60 && !html.Contains("logged task"); i++) { Thread.Sleep(500); html = mSite.Get(page).html; }
+            Assert.Contains("logged task", html);
+            Assert.Contains("Task completed", html);
+            var yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
+            html = mSite.PostBack(page, html, new Dictionary<string, string> { { "__EVENTTARGET", "UserControlLogs1$dtpFilterDateFrom" },
+                { "UserControlLogs1$dtpFilterDateFrom$Date", yesterday }, { "UserControlLogs1$dtpFilterDateTo$Date", yesterday } }).html;
+            Assert.DoesNotContain("logged task", html);
         }
     }
 }
