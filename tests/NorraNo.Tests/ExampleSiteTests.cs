@@ -96,6 +96,7 @@ namespace NorraNo.Tests
 
             var view = SaveTask(html, "nightly review");
             Assert.Contains("nightly review", view);
+            Assert.Contains("Task with that name already exists.", SaveTask(NewTask("Review"), "nightly review"));
             var edit = mSite.Get(mTasks + "/EditForm.aspx?ID=" + Regex.Match(view, "<td class=\"ms-vb2\">nightly review</td>.*?DispForm.aspx\\?ID=(\\d+)").Groups[1].Value).html;
             Assert.Contains("value=\"nightly review\"", edit);
             Assert.Contains("<option selected=\"selected\" value=\"Review\">", edit);

@@ -861,7 +861,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             }
             if (mListDialogType == My.ListDialogType.New)
             {
-                if (spListItemTaskOpened != null)
+                if (My.Shared.GetTaskListItem(this.mSPWebCurrent, this.mListsLevel, this.txtTaskName.Text) != null)
                 {
                     lblTxtTaskNameError.Text = "Task with that name already exists.";
                     return;
