@@ -133,8 +133,10 @@ namespace Microsoft.SharePoint
         }
 
         // Installs every deployed feature, then activates the features that the description names, outermost first.
+        // A process where no features are deployed (altarel) reads the farm without activating them.
         internal static void Activate(SPFarm farm)
         {
+            if (!System.IO.Directory.Exists(SPFeatureDefinition.FeaturesFolder)) return;
             foreach (var definition in SPFeatureDefinition.All())
             {
                 var receiver = definition.CreateReceiver();

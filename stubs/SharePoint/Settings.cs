@@ -14,11 +14,13 @@ namespace Microsoft.SharePoint
             return string.IsNullOrEmpty(value) ? null : value;
         }
 
-        // A path setting; a relative path is taken from the host's base directory (the web root).
+        // A path setting: relative to the current directory in the environment, to the host's base directory (the web root) in appSettings.
         internal static string GetPath(string name)
         {
-            var value = Get(name);
-            return value == null ? null : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value);
+            var value = Environment.GetEnvironmentVariable(name);
+            if (!string.IsNullOrEmpty(value)) return System.IO.Path.GetFullPath(value);
+            value = ConfigurationManager.AppSettings[name];
+            return string.IsNullOrEmpty(value) ? null : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value);
         }
     }
 }
