@@ -180,10 +180,10 @@ namespace Microsoft.SharePoint.WebControls
                 writer.Write("</tr>");
             }
             writer.Write("</table>");
-            // A menu action's page answers with the URL to go to, as SharePoint's item menu expects.
+            // A menu action's page answers with the URL to go to (its first line), as SharePoint's item menu expects.
             if (mItemLinks)
                 writer.Write("<script>function spMenuAction(url){var r=new XMLHttpRequest();r.open('GET',url,true);" +
-                             "r.onload=function(){var to=r.responseText.trim();location.href=to||location.href;};r.send();return false;}</script>");
+                             "r.onload=function(){var to=r.responseText.split(/[\\r\\n<]/)[0].trim();location.href=to||location.href;};r.send();return false;}</script>");
         }
 
         internal static string Format(SPField field, object value, SPList list)
