@@ -153,9 +153,9 @@ namespace NorraNo.Tests
             mSite.Get(System.Web.HttpUtility.HtmlDecode(Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=Run_now[^']*)'\\)").Groups[1].Value).Replace("\\u0026", "&"));
             const string page = "/_layouts/NorraNo/PageLogsSite.aspx";
             var html = mSite.Get(page).html;
-            for (var i = 0; i < 60 && !html.Contains("logged task"); i++) { Thread.Sleep(500); html = mSite.Get(page).html; }
-            Assert.Contains("logged task", html);
-            Assert.Contains("Task completed", html);
+            const string completed = "logged task</td><td class=\"ms-vb2\"><a[^>]*>Task completed";
+            for (var i = 0; i < 60 && !Regex.IsMatch(html, completed); i++) { Thread.Sleep(500); html = mSite.Get(page).html; }
+            Assert.Matches(completed, html);
             var yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
             html = mSite.PostBack(page, html, new Dictionary<string, string> { { "__EVENTTARGET", "UserControlLogs1$dtpFilterDateFrom" },
                 { "UserControlLogs1$dtpFilterDateFrom$Date", yesterday }, { "UserControlLogs1$dtpFilterDateTo$Date", yesterday } }).html;
