@@ -76,7 +76,6 @@ namespace Microsoft.SharePoint.Administration
     public class SPServer : SPPersistedObject
     {
         internal SPServer(string name, SPFarm farm) : base(name, farm) { }
-        public string Address { get { return Name; } }
         public string DisplayName { get { return Name; } }
     }
 

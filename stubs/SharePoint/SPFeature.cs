@@ -92,7 +92,6 @@ namespace Microsoft.SharePoint
 
         internal SPFeatureCollection(object parent) { mParent = parent; }
 
-        public int Count { get { lock (Store.Sync) return mFeatures.Count; } }
         public SPFeature this[Guid featureId] { get { lock (Store.Sync) return mFeatures.FirstOrDefault(it => it.DefinitionId == featureId); } }
 
         public SPFeature Add(Guid featureId)
@@ -189,7 +188,6 @@ namespace Microsoft.SharePoint
     {
         private readonly SPListTemplate[] mTemplates;
         internal SPListTemplateCollection(SPListTemplate[] templates) { mTemplates = templates; }
-        public int Count { get { return mTemplates.Length; } }
         public IEnumerator GetEnumerator() { return mTemplates.GetEnumerator(); }
     }
 

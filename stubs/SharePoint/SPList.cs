@@ -130,7 +130,6 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; } = Guid.NewGuid();
         public string Title { get; set; }
-        public string Description { get; set; } = "";
         internal string RootFolderUrl { get; }
         public SPWeb ParentWeb { get; }
         public SPFieldCollection Fields { get; }
@@ -232,7 +231,6 @@ namespace Microsoft.SharePoint
         public int ID { get { object id; return mValues.TryGetValue("ID", out id) ? (int)id : -1; } }
         public string Title { get { return this["Title"] as string; } }
         public string Name { get { return (this["FileLeafRef"] as string) ?? Title; } }
-        public string Url { get { return ParentList.ToFolderUrl(mValues) + "/" + ID + "_.000"; } }
         public SPFileSystemObjectType FileSystemObjectType { get { return mValues.ContainsKey(SPList.mFolderKey) ? SPFileSystemObjectType.Folder : SPFileSystemObjectType.File; } }
 
         public SPFolder Folder
@@ -282,7 +280,6 @@ namespace Microsoft.SharePoint
         }
 
         public void Update() { ParentList.Save(this); }
-        public void SystemUpdate() { ParentList.Save(this); }
         public void Delete() { ParentList.Delete(ID); }
     }
 
@@ -299,7 +296,6 @@ namespace Microsoft.SharePoint
 
         public int Count { get { return mItems.Length; } }
         public SPListItem this[int index] { get { return mItems[index]; } }
-        public SPList List { get { return mList; } }
 
         public SPListItem Add() { return new SPListItem(mList, new Dictionary<string, object>()); }
 
@@ -489,11 +485,6 @@ namespace Microsoft.SharePoint
             get { lock (Store.Sync) return mViews.FirstOrDefault(it => it.ID == id) ?? throw new ArgumentException("Value does not fall within the expected range."); }
         }
 
-        public SPView this[string title]
-        {
-            get { lock (Store.Sync) return mViews.FirstOrDefault(it => it.Title == title) ?? throw new ArgumentException("Value does not fall within the expected range."); }
-        }
-
         public SPView Add(string title, StringCollection viewFields, string query, uint rowLimit, bool paged, bool makeViewDefault)
         {
             var view = new SPView(mList, title, viewFields, query, rowLimit, paged);
@@ -525,10 +516,8 @@ namespace Microsoft.SharePoint
     public class SPQuery
     {
         public SPQuery() { }
-        public SPQuery(SPView view) { Query = view.Query; }
         public string Query { get; set; } = "";
         public SPFolder Folder { get; set; }
-        public uint RowLimit { get; set; }
     }
 
     public class SPContentTypeId
@@ -557,7 +546,6 @@ namespace Microsoft.SharePoint
         private readonly List<SPContentType> mContentTypes = new List<SPContentType>();
         public int Count { get { lock (Store.Sync) return mContentTypes.Count; } }
         public SPContentType this[int index] { get { lock (Store.Sync) return mContentTypes[index]; } }
-        public SPContentType this[string name] { get { lock (Store.Sync) return mContentTypes.FirstOrDefault(it => it.Name == name); } }
         internal void Add(SPContentType contentType) { lock (Store.Sync) mContentTypes.Add(contentType); }
         public IEnumerator GetEnumerator() { lock (Store.Sync) return mContentTypes.ToArray().GetEnumerator(); }
     }

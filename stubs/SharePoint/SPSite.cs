@@ -80,9 +80,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPWeb[] mWebs;
         internal SPWebCollection(SPWeb[] webs) { mWebs = webs; }
-        public int Count { get { return mWebs.Length; } }
         public SPWeb this[Guid id] { get { return mWebs.FirstOrDefault(it => it.ID == id) ?? throw new FileNotFoundException("The web " + id.ToString("B") + " could not be found."); } }
-        public SPWeb this[int index] { get { return mWebs[index]; } }
         public IEnumerator GetEnumerator() { return mWebs.GetEnumerator(); }
     }
 
@@ -259,7 +257,6 @@ namespace Microsoft.SharePoint
     {
         private readonly SPUser[] mUsers;
         internal SPUserCollection(SPUser[] users) { mUsers = users; }
-        public int Count { get { return mUsers.Length; } }
         public IEnumerator GetEnumerator() { return mUsers.GetEnumerator(); }
     }
 
@@ -325,7 +322,6 @@ namespace Microsoft.SharePoint
     {
         private readonly SPFolder[] mFolders;
         internal SPFolderCollection(SPFolder[] folders) { mFolders = folders; }
-        public int Count { get { return mFolders.Length; } }
         public IEnumerator GetEnumerator() { return mFolders.GetEnumerator(); }
     }
 
@@ -344,7 +340,6 @@ namespace Microsoft.SharePoint
     {
         private readonly SPFile[] mFiles;
         internal SPFileCollection(SPFile[] files) { mFiles = files; }
-        public int Count { get { return mFiles.Length; } }
         public IEnumerator GetEnumerator() { return mFiles.GetEnumerator(); }
     }
 }

@@ -94,8 +94,6 @@ namespace Microsoft.SharePoint.Workflow
     {
         private readonly SPWorkflow[] mWorkflows;
         internal SPWorkflowCollection(SPWorkflow[] workflows) { mWorkflows = workflows; }
-        public int Count { get { return mWorkflows.Length; } }
-        public SPWorkflow this[int index] { get { return mWorkflows[index]; } }
         public IEnumerator GetEnumerator() { return mWorkflows.GetEnumerator(); }
     }
 

@@ -16,7 +16,7 @@ namespace NorraNo.Tests
 
         private static SPWeb Web(SPWebApplication webApplication, int index)
         {
-            return webApplication.Sites[0].AllWebs[index];
+            return webApplication.Sites[0].AllWebs.Cast<SPWeb>().ElementAt(index);
         }
 
         [Fact]
