@@ -82,6 +82,18 @@ namespace NorraNo.Tests
             return PostBack(mNew, html, "btnSave", "Save", new Dictionary<string, string> { { ExampleSite.Name(html, "txtTaskName"), name } });
         }
 
+        private static string Row(string view, string task)
+        {
+            return Regex.Match(view, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">" + task + "</td>.*?</tr>").Value;
+        }
+
+        // Follows an item menu action as the view's menu does: the action's page answers with the URL to go to.
+        private string MenuAction(string row, string action)
+        {
+            var url = Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=" + action + "[^']*)'\\)").Groups[1].Value;
+            return mSite.Get(System.Web.HttpUtility.HtmlDecode(url).Replace("\\u0026", "&")).html;
+        }
+
         private static string StaticVariablesGuid(string html)
         {
             return Regex.Match(html, "hidStaticVariablesGuid\" value=\"([^\"]*)\"").Groups[1].Value;
@@ -133,13 +145,11 @@ namespace NorraNo.Tests
         public void DisableActionChangesTheTasksEnabledValueAndContentType()
         {
             var view = SaveTask(NewTask("Archive"), "archive task");
-            var row = Regex.Match(view, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">archive task</td>.*?</tr>").Value;
+            var row = Row(view, "archive task");
             Assert.Contains(">Disable</a>", row);
-            var disable = Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=Disable[^']*)'\\)").Groups[1].Value;
-            var answer = mSite.Get(System.Web.HttpUtility.HtmlDecode(disable).Replace("\\u0026", "&"));
-            Assert.StartsWith(mSite.mUrl + mTasks + "/AllItems.aspx", answer.html);
+            Assert.StartsWith(mSite.mUrl + mTasks + "/AllItems.aspx", MenuAction(row, "Disable"));
 
-            row = Regex.Match(mSite.Get(mTasks + "/AllItems.aspx").html, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">archive task</td>.*?</tr>").Value;
+            row = Row(mSite.Get(mTasks + "/AllItems.aspx").html, "archive task");
             Assert.Contains("<td class=\"ms-vb2\">No</td>", row);
             Assert.Contains(">Enable</a>", row);
             Assert.DoesNotContain(">Disable</a>", row);
@@ -149,8 +159,7 @@ namespace NorraNo.Tests
         public void LogsPageListsOnlyTheLinesInTheDateRange()
         {
             var view = SaveTask(NewTask("Review"), "logged task");
-            var row = Regex.Match(view, "<tr class=\"ms-itmhover\"><td class=\"ms-vb2\">logged task</td>.*?</tr>").Value;
-            mSite.Get(System.Web.HttpUtility.HtmlDecode(Regex.Match(row, "spMenuAction\\('([^']*HPSCustomAction=Run_now[^']*)'\\)").Groups[1].Value).Replace("\\u0026", "&"));
+            MenuAction(Row(view, "logged task"), "Run_now");
             const string page = "/_layouts/NorraNo/PageLogsSite.aspx";
             var html = mSite.Get(page).html;
             const string completed = "logged task</td><td class=\"ms-vb2\"><a[^>]*>Task completed";
