@@ -23,12 +23,13 @@ namespace Microsoft.SharePoint.WebControls
     {
     }
 
-    // A date (yyyy-MM-dd) with hour and minute lists unless DateOnly; DateChanged on a change.
+    // A date (yyyy-MM-dd) with hour and minute lists unless DateOnly, kept in view state; DateChanged when the posted
+    // date differs from the one shown.
     public class DateTimeControl : WebControl, IPostBackDataHandler
     {
         private string mEnteredText;
 
-        public DateTime SelectedDate { get; set; } = DateTime.Now;
+        public DateTime SelectedDate { get { return (DateTime)(ViewState["SelectedDate"] ?? (ViewState["SelectedDate"] = DateTime.Now)); } set { ViewState["SelectedDate"] = value; } }
         public bool AutoPostBack { get; set; }
         public bool DateOnly { get; set; }
         public string ErrorMessage { get; set; }
@@ -59,9 +60,10 @@ namespace Microsoft.SharePoint.WebControls
                 return false;
             }
             mEnteredText = null;
-            var changed = value != SelectedDate;
+            var shown = DateOnly ? SelectedDate.Date : SelectedDate.AddTicks(-(SelectedDate.Ticks % TimeSpan.TicksPerMinute));
+            if (value == shown) return false;
             SelectedDate = value;
-            return changed;
+            return true;
         }
 
         public void RaisePostDataChangedEvent()
@@ -137,12 +139,13 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     // A view's items: the view's columns, its query and row limit (FilterField1/FilterValue1 of the request filter them).
+    // The list and view are kept in view state.
     public class ListView : WebControl
     {
         internal bool mItemLinks;
 
-        public string ListId { get; set; }
-        public string ViewId { get; set; }
+        public string ListId { get { return (string)ViewState["ListId"]; } set { ViewState["ListId"] = value; } }
+        public string ViewId { get { return (string)ViewState["ViewId"]; } set { ViewState["ViewId"] = value; } }
 
         protected override void Render(HtmlTextWriter writer)
         {

@@ -165,6 +165,14 @@ namespace NorraNo.Tests
             const string completed = "logged task</td><td class=\"ms-vb2\"><a[^>]*>Task completed";
             for (var i = 0; i < 60 && !Regex.IsMatch(html, completed); i++) { Thread.Sleep(500); html = mSite.Get(page).html; }
             Assert.Matches(completed, html);
+            // The one postback that the filter's startup script asks for settles the page; empty dates keep the range.
+            html = mSite.PostBack(page, html, new Dictionary<string, string> { { "__EVENTTARGET", "__Page" }, { "__EVENTARGUMENT", "" } }).html;
+            Assert.DoesNotContain("__doPostBack(\"__Page\"", html);
+            Assert.Matches(completed, html);
+            var empty = mSite.PostBack(page, html, new Dictionary<string, string> { { "__EVENTTARGET", "UserControlLogs1$dtpFilterDateFrom" },
+                { "UserControlLogs1$dtpFilterDateFrom$Date", "" }, { "UserControlLogs1$dtpFilterDateTo$Date", "" } });
+            Assert.Equal(200, empty.status);
+            Assert.Matches(completed, empty.html);
             var yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
             html = mSite.PostBack(page, html, new Dictionary<string, string> { { "__EVENTTARGET", "UserControlLogs1$dtpFilterDateFrom" },
                 { "UserControlLogs1$dtpFilterDateFrom$Date", yesterday }, { "UserControlLogs1$dtpFilterDateTo$Date", yesterday } }).html;
