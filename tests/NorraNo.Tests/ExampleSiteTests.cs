@@ -131,7 +131,9 @@ namespace NorraNo.Tests
             page = mSite.Get(parameters).html;
             Assert.Contains("Priority", page);
             var comment = Regex.Match(page, "<textarea[^>]*name=\"([^\"]*)\"").Groups[1].Value;
-            PostBack(parameters, page, "btnSave", "OK", new Dictionary<string, string> { { System.Web.HttpUtility.HtmlDecode(comment), "check the totals" } });
+            var today = Regex.Match(page, "type=\"radio\" name=\"([^\"]*)\" value=\"([^\"]*)\" /><label[^>]*>Today<");
+            PostBack(parameters, page, "btnSave", "OK", new Dictionary<string, string> { { System.Web.HttpUtility.HtmlDecode(comment), "check the totals" },
+                { System.Web.HttpUtility.HtmlDecode(today.Groups[1].Value), today.Groups[2].Value } });
 
             html = mSite.PostBack(mNew, html, new Dictionary<string, string> { { "__EVENTTARGET", "" }, { "__EVENTARGUMENT", "" } }).html;
             Assert.Contains("Order 2", html);
@@ -139,6 +141,7 @@ namespace NorraNo.Tests
             var display = mSite.Get(mTasks + "/DispForm.aspx?ID=" + Regex.Match(view, "<td class=\"ms-vb2\">picked task</td>.*?DispForm.aspx\\?ID=(\\d+)").Groups[1].Value).html;
             Assert.Contains("Order 2", display);
             Assert.Contains("check the totals", display);
+            Assert.Contains("&gt[today]&lt/due", display);
         }
 
         [Fact]

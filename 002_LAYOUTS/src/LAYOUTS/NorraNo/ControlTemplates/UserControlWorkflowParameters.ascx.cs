@@ -83,8 +83,8 @@ namespace NorraNo.ControlTemplates.NorraNo
                 }
                 else if (valueType == typeof(System.DateTime).FullName)
                 {
-                    var radioToday = new RadioButton() { CssClass = "ms-input", GroupName = "grp" + ind, Text = "Today" };
-                    var radioSelectedDateTime = new RadioButton() { CssClass = "ms-input", GroupName = "grp" + ind, Text = "Selected date and time" };
+                    var radioToday = new RadioButton() { ID = "rbnToday" + ind, CssClass = "ms-input", GroupName = "grp" + ind, Text = "Today" };
+                    var radioSelectedDateTime = new RadioButton() { ID = "rbnSelectedDateTime" + ind, CssClass = "ms-input", GroupName = "grp" + ind, Text = "Selected date and time" };
                     var dtpSelectedDateTime = (ControlDateTime)LoadControl("~/" + Shared.GetControlsFolderRealtivePath() + "/NorraNo/ControlDateTime.ascx");
                     dtpSelectedDateTime.MonthVisible = false;
                     dtpSelectedDateTime.DaysVisible = false;
