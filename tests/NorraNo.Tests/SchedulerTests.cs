@@ -94,6 +94,19 @@ namespace NorraNo.Tests
 
             Assert.Equal(new[] { "Task started", "Task completed" }, WaitForLog(web, "task1", "Task completed"));
         }
+
+        [Fact]
+        public void RunStatusLastIsTheLatestRunsStatus()
+        {
+            var web = Farm.WebApplication(Farm.Load(mSite)).Sites[0].RootWeb;
+            var time = DateTime.Today.AddHours(9);
+            var task = AddTask(web, "task1", "Day", time, My.ListItemsType.AllItems, null, "");
+            task["triggersList"] = My.Shared.ConvertToScheduleDateTimes(new[] { time, time.AddHours(12) }.Select(it => My.Shared.ConvertToDateScheduleString(it, false)).ToArray());
+            task.Update();
+            My.Shared.SetRunStatusWithTime(web.Site.ID, web.ID, My.ListsLevel.Site, task.ID, 0, null, My.LogEvent.Started, null, "");
+            My.Shared.SetRunStatusWithTime(web.Site.ID, web.ID, My.ListsLevel.Site, task.ID, 1, null, My.LogEvent.Completed, null, "");
+            Assert.Equal(My.LogEvent.Completed, My.Shared.GetRunStatusLast(My.Shared.GetTaskListItem(web, My.ListsLevel.Site, "task1")));
+        }
     }
 }
 

@@ -271,7 +271,7 @@ namespace My
         public static LogEvent? GetRunStatusLast(SPListItem spListItemTask)
         {
             var runStatusesWithTimes = GetRunStatusesWithTimes(spListItemTask);
-            return runStatusesWithTimes.OrderBy(it => it.mVal2).Select(it => it.mVal1).FirstOrDefault();
+            return runStatusesWithTimes.OrderByDescending(it => it.mVal2).Select(it => it.mVal1).FirstOrDefault();
         }
 
         public static ValuesGroup<LogEvent?, DateTime?, int?>[] GetRunStatusesWithTimes(SPListItem spListItemTask)
