@@ -32,6 +32,7 @@ namespace Microsoft.SharePoint
             }
         }
 
+        public SPList this[Guid id] { get { return GetList(id, true); } }
 
         public SPList GetList(Guid id, bool fetchMetadata)
         {
