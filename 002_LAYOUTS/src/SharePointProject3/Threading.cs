@@ -15,20 +15,20 @@ namespace NorraNo
             public static SPListItem ItemAdd(ref SPList spList, ValuesGroup<String, object>[] fields)
             {
                 String spListUrl = spList.ParentWeb.Site.Url;
+                Guid spWebGid = spList.ParentWeb.ID;
                 Guid spListGid = spList.ID;
                 SPListItem spListItem = null;
                 while (true)
                 {
                     using (var spSite = new SPSite(spListUrl))
-                    using (var spWeb = spSite.RootWeb)
+                    using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
 
                         spList = spWeb.Lists[spListGid];
                         if (spListItem != null)
                         {
-                            if (!(from it in spList.Items.Cast<SPListItem>() select it.ID).Contains(spListItem.ID))
-                                spListItem = (from it in spList.Items.Cast<SPListItem>() where it.ID == spListItem.ID select it).FirstOrDefault();
+                            spListItem = (from it in spList.Items.Cast<SPListItem>() where it.ID == spListItem.ID select it).FirstOrDefault();
                         }
                         if (spListItem == null)
                         {
@@ -52,6 +52,7 @@ namespace NorraNo
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -62,12 +63,13 @@ namespace NorraNo
             public static void ItemUpdate(ref SPListItem spListItem, ValuesGroup<String, object>[] fields)
             {
                 String spListUrl = spListItem.ParentList.ParentWeb.Site.Url;
+                var spWebGid = spListItem.ParentList.ParentWeb.ID;
                 var listItemId = spListItem.ID;
                 var spListGid = spListItem.ParentList.ID;
                 while (true)
                 {
                     using (var spSite = new SPSite(spListUrl))
-                    using (var spWeb = spSite.RootWeb)
+                    using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
 
@@ -91,6 +93,7 @@ namespace NorraNo
                                 System.Threading.Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -100,12 +103,13 @@ namespace NorraNo
             public static void ItemDelete(ref SPListItem spListItem)
             {
                 String spListUrl = spListItem.ParentList.ParentWeb.Site.Url;
+                var spWebGid = spListItem.ParentList.ParentWeb.ID;
                 var listItemId = spListItem.ID;
                 var spListGid = spListItem.ParentList.ID;
                 while (true)
                 {
                     using (var spSite = new SPSite(spListUrl))
-                    using (var spWeb = spSite.RootWeb)
+                    using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
 
@@ -127,6 +131,7 @@ namespace NorraNo
                                 System.Threading.Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -139,22 +144,40 @@ namespace NorraNo
         public static void Update(SPPersistedObject spObject)
         {
             mMutexUpdate.WaitOne();
-            spObject.Update();
-            mMutexUpdate.ReleaseMutex();
+            try
+            {
+                spObject.Update();
+            }
+            finally
+            {
+                mMutexUpdate.ReleaseMutex();
+            }
         }
 
         public static void Update(SPView spObject)
         {
             mMutexUpdate.WaitOne();
-            spObject.Update();
-            mMutexUpdate.ReleaseMutex();
+            try
+            {
+                spObject.Update();
+            }
+            finally
+            {
+                mMutexUpdate.ReleaseMutex();
+            }
         }
 
         public static void Update(SPList spObject)
         {
             mMutexUpdate.WaitOne();
-            spObject.Update();
-            mMutexUpdate.ReleaseMutex();
+            try
+            {
+                spObject.Update();
+            }
+            finally
+            {
+                mMutexUpdate.ReleaseMutex();
+            }
         }
     }
 
@@ -162,6 +185,7 @@ namespace NorraNo
     {
         public Boolean Started { get; private set; }
         System.Threading.Thread mThread;
+        readonly object mLock = new object();
         public static bool mFirstExecute = true;
 
         public void WaitOne()
@@ -171,12 +195,15 @@ namespace NorraNo
 
         public void WaitOne(bool sleepIfFirst, Thread thread)
         {
-            while (Started && (thread == null || thread.ThreadState == System.Threading.ThreadState.Running))
+            lock (mLock)
             {
-                System.Threading.Thread.Sleep(new TimeSpan(0, 0, 0, 1));
+                while (Started && (thread == null || thread.ThreadState == System.Threading.ThreadState.Running))
+                {
+                    Monitor.Wait(mLock, new TimeSpan(0, 0, 0, 1));
+                }
+                Started = true;
+                mThread = thread;
             }
-            Started = true;
-            mThread = thread;
 
             if (sleepIfFirst && mFirstExecute)
             {
@@ -186,8 +213,11 @@ namespace NorraNo
 
         public void ReleaseMutex()
         {
-            Started = false;
-            mThread = null;
+            lock (mLock)
+            {
+                Started = false;
+                mThread = null;
+            }
         }
     }
 }
