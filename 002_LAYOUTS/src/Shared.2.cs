@@ -254,12 +254,11 @@ namespace NorraNo
         {
             int index = 0;
             int _javaCaretPosition = 0;
-            do
+            while (_javaCaretPosition < javaCaretPosition && index < text.Length)
             {
                 _javaCaretPosition += text[index] != '\r' ? 1 : 0;
                 index++;
             }
-            while (_javaCaretPosition < javaCaretPosition && index < text.Length);
             return index;
         }
 
@@ -793,7 +792,7 @@ namespace NorraNo
                 spWeb = spSite.RootWeb;
                 spWeb.AllowUnsafeUpdates = true;
             }
-            catch { return; }
+            catch (Exception exc) { exceptionMessage = exc.Message; return; }
 
             taskListItem = GetTaskListItem(spWeb, taskName);
 
@@ -805,6 +804,7 @@ namespace NorraNo
             if (!string.IsNullOrEmpty(userString) && user == null)
                 exceptionMessage = "Specified user not found in this site.";
 
+            SPSite spSiteFirst = spSite;
             try
             {
                 if (user == null)
@@ -819,6 +819,7 @@ namespace NorraNo
                 taskListItem = GetTaskListItem(spWeb, taskName);
             }
             catch { spSite = null; }
+            finally { spSiteFirst.Dispose(); }
         }
 
         #endregion
@@ -911,7 +912,7 @@ namespace NorraNo
 
         public static string GetServerAbsoluteUrl(SPSite spSite)
         {
-            return spSite.Url + "/" + GetServerRelativeUrl(spSite);
+            return spSite.Url + "/";
         }
 
         public static string GetServerRelativeUrl(SPSite spSite)
@@ -967,7 +968,8 @@ namespace NorraNo
             }
             catch
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
+                throw;
             }
         }
 
@@ -977,110 +979,117 @@ namespace NorraNo
             {
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    var listMenuItems = new[]
+                    using (SPSite spSiteElevated = new SPSite(spSite.ID))
+                    using (SPWeb spWebElevated = spSiteElevated.OpenWeb(spWeb.ID))
                     {
-                        new { menuItem = ListTasksMenuItems.Run_now, imageUrl = "~site/_layouts/images/NorraNo/run_now.png", sequence = 40 },
-                        new
+                        spWeb = spWebElevated;
+                        spListItem = spWebElevated.Lists[spListItem.ParentList.ID].GetItemById(spListItem.ID);
+
+                        var listMenuItems = new[]
                         {
-                            menuItem = (bool)spListItem["enabled"] ? ListTasksMenuItems.Disable : ListTasksMenuItems.Enable,
-                            imageUrl = "~site/_layouts/images/NorraNo/" + ((bool)spListItem["enabled"] ? "disable" : "enable") + ".png",
-                            sequence = 50
-                        }
-                    };
+                            new { menuItem = ListTasksMenuItems.Run_now, imageUrl = "~site/_layouts/images/NorraNo/run_now.png", sequence = 40 },
+                            new
+                            {
+                                menuItem = (bool)spListItem["enabled"] ? ListTasksMenuItems.Disable : ListTasksMenuItems.Enable,
+                                imageUrl = "~site/_layouts/images/NorraNo/" + ((bool)spListItem["enabled"] ? "disable" : "enable") + ".png",
+                                sequence = 50
+                            }
+                        };
 
-                    spWeb.AllowUnsafeUpdates = true;
-                    SPList spList = spListItem.ParentList;
-                    spList.ParentWeb.AllowUnsafeUpdates = true;
+                        spWeb.AllowUnsafeUpdates = true;
+                        SPList spList = spListItem.ParentList;
+                        spList.ParentWeb.AllowUnsafeUpdates = true;
 
-                    string[] existedListItemsContentTypesIds =
-                        spList.Items
-                            .Cast<SPListItem>()
-                            .Select(it =>
-                                ToString(it["ContentTypeId"]))
-                            .ToArray();
-
-                    SPContentType[] spContentTypes =
-                            spList.ContentTypes
-                                .Cast<SPContentType>()
-                                .Where(it =>
-                                    it.Name != spList.Title && !existedListItemsContentTypesIds.Contains(it.Id.ToString()))
+                        string[] existedListItemsContentTypesIds =
+                            spList.Items
+                                .Cast<SPListItem>()
+                                .Select(it =>
+                                    ToString(it["ContentTypeId"]))
                                 .ToArray();
 
-                    foreach (var uca in
-                                spWeb.UserCustomActions
-                                    .Cast<SPUserCustomAction>()
-                                    .Join(
-                                        spContentTypes,
-                                        it =>
-                                            it.RegistrationId,
-                                        it2 =>
-                                            it2.Id.ToString(),
-                                        (it, it2) =>
-                                            it)
-                                    .Distinct()
-                                    .ToArray())
-                        uca.Delete();
-
-                    spWeb.Update();
-
-                    for (int i = 0; i < spContentTypes.Length; i++)
-                    {
-                        spContentTypes[i].Delete();
-                    }
-
-                    spList.Update();
-
-                    SPContentType spContentType =
+                        SPContentType[] spContentTypes =
                                 spList.ContentTypes
                                     .Cast<SPContentType>()
                                     .Where(it =>
-                                        it.Name != spList.Title && it.Id.ToString() == ToString(spListItem["ContentTypeId"]))
+                                        it.Name != spList.Title && !existedListItemsContentTypesIds.Contains(it.Id.ToString()))
+                                    .ToArray();
+
+                        foreach (var uca in
+                                    spWeb.UserCustomActions
+                                        .Cast<SPUserCustomAction>()
+                                        .Join(
+                                            spContentTypes,
+                                            it =>
+                                                it.RegistrationId,
+                                            it2 =>
+                                                it2.Id.ToString(),
+                                            (it, it2) =>
+                                                it)
+                                        .Distinct()
+                                        .ToArray())
+                            uca.Delete();
+
+                        spWeb.Update();
+
+                        for (int i = 0; i < spContentTypes.Length; i++)
+                        {
+                            spContentTypes[i].Delete();
+                        }
+
+                        spList.Update();
+
+                        SPContentType spContentType =
+                                    spList.ContentTypes
+                                        .Cast<SPContentType>()
+                                        .Where(it =>
+                                            it.Name != spList.Title && it.Id.ToString() == ToString(spListItem["ContentTypeId"]))
+                                        .FirstOrDefault();
+
+                        if (spContentType == null)
+                        {
+                            SPContentType contentType =
+                                spWeb.ContentTypes
+                                    .Cast<SPContentType>()
+                                    .Where(it =>
+                                        it.Name == "System")
                                     .FirstOrDefault();
 
-                    if (spContentType == null)
-                    {
-                        SPContentType contentType =
-                            spWeb.ContentTypes
-                                .Cast<SPContentType>()
-                                .Where(it =>
-                                    it.Name == "System")
-                                .FirstOrDefault();
+                            spContentType =
+                                new SPContentType(contentType, spList.ContentTypes, "NorraNoListTasksItemMenuItem_" + spListItem.ID + "_" + Guid.NewGuid().ToString("N"));
+                            spList.ContentTypes.Add(spContentType);
+                            spList.Update();
+                            spWeb.Update();
+                        }
 
-                        spContentType =
-                            new SPContentType(contentType, spList.ContentTypes, "NorraNoListTasksItemMenuItem_" + spListItem.ID + "_" + Guid.NewGuid().ToString("N"));
-                        spList.ContentTypes.Add(spContentType);
-                        spList.Update();
+                        Threading.List.ItemUpdate(ref spListItem,
+                            new ValuesGroup<string, object>[]
+                            {
+                                new ValuesGroup<string, object>() { mVal1 = "ContentTypeId", mVal2 = spContentType.Id }
+                            });
+
+                        foreach (SPUserCustomAction uca in spWeb.UserCustomActions.Cast<SPUserCustomAction>().Where(it => it.RegistrationId == spContentType.Id.ToString()).ToArray())
+                            uca.Delete();
+
                         spWeb.Update();
-                    }
 
-                    Threading.List.ItemUpdate(ref spListItem,
-                        new ValuesGroup<string, object>[]
+                        for (int i = 0; i < listMenuItems.Length; i++)
                         {
-                            new ValuesGroup<string, object>() { mVal1 = "ContentTypeId", mVal2 = spContentType.Id }
-                        });
+                            var menuItem = listMenuItems[i];
 
-                    foreach (SPUserCustomAction uca in spWeb.UserCustomActions.Cast<SPUserCustomAction>().Where(it => it.RegistrationId == spContentType.Id.ToString()).ToArray())
-                        uca.Delete();
+                            SPUserCustomAction customAction = spWeb.UserCustomActions.Add();
+                            customAction.Description = "NorraNoListTasksItemMenuItem";
+                            customAction.RegistrationType = SPUserCustomActionRegistrationType.ContentType;
+                            customAction.RegistrationId = spContentType.Id.ToString(); //content type ID
+                            customAction.Location = "EditControlBlock";
+                            customAction.Sequence = menuItem.sequence;
+                            customAction.Title = menuItem.menuItem.ToString().Replace("_", " ");
+                            customAction.Rights = SPBasePermissions.EditListItems;
+                            customAction.Url = GetServerRelativeUrl(spSite) + @"/_layouts/NorraNo/PageMain.aspx?ListId={ListId}&amp;ListItemId={ItemId}&amp;CustomAction=" + menuItem.menuItem.ToString();
+                            customAction.ImageUrl = menuItem.imageUrl;
+                            customAction.Update();
 
-                    spWeb.Update();
-
-                    for (int i = 0; i < listMenuItems.Length; i++)
-                    {
-                        var menuItem = listMenuItems[i];
-
-                        SPUserCustomAction customAction = spWeb.UserCustomActions.Add();
-                        customAction.Description = "NorraNoListTasksItemMenuItem";
-                        customAction.RegistrationType = SPUserCustomActionRegistrationType.ContentType;
-                        customAction.RegistrationId = spContentType.Id.ToString(); //content type ID
-                        customAction.Location = "EditControlBlock";
-                        customAction.Sequence = menuItem.sequence;
-                        customAction.Title = menuItem.menuItem.ToString().Replace("_", " ");
-                        customAction.Rights = SPBasePermissions.EditListItems;
-                        customAction.Url = GetServerRelativeUrl(spSite) + @"/_layouts/NorraNo/PageMain.aspx?ListId={ListId}&amp;ListItemId={ItemId}&amp;CustomAction=" + menuItem.menuItem.ToString();
-                        customAction.ImageUrl = menuItem.imageUrl;
-                        customAction.Update();
-
-                        spWeb.Update();
+                            spWeb.Update();
+                        }
                     }
                 });
             }
@@ -1109,10 +1118,11 @@ namespace NorraNo
 
                     if (file == null || !file.Exists) continue;
 
-                    Stream fileStream = file.OpenBinaryStream();
-                    byte[] fileData = new byte[fileStream.Length];
-                    fileStream.Read(fileData, 0, (int)fileStream.Length);
-                    string xml = Encoding.Default.GetString(fileData);
+                    string xml;
+                    using (StreamReader fileStreamReader = new StreamReader(file.OpenBinaryStream(), Encoding.UTF8, true))
+                    {
+                        xml = fileStreamReader.ReadToEnd();
+                    }
 
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
@@ -1443,7 +1453,8 @@ namespace NorraNo
         {
             try
             {
-                using (RegistryKey registryKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, hostName).OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\WSS\InstalledProducts\"))
+                using (RegistryKey registryBaseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, hostName))
+                using (RegistryKey registryKey = registryBaseKey.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\WSS\InstalledProducts\"))
                 {
                     var names = registryKey.GetValueNames();
 

@@ -29,7 +29,7 @@ namespace NorraNo
 
         public T GetVariables(String variablesGuid)
         {
-            if (!mStaticVariables.Keys.Contains(variablesGuid))
+            if (variablesGuid == null || !mStaticVariables.Keys.Contains(variablesGuid))
             {
                 return default(T);
             }

@@ -24,7 +24,7 @@ namespace NorraNo.Features.Installer
             var spListItemProperty = Shared.GetPropertyItem(spWeb, Consts.ListProperties.mValueActivatedApplicationVersion);
             var activatedApplicationVersion = Shared.TryParseClass<Version>(Shared.ToString(spListItemProperty[Consts.ListProperties.mColumnValue]));
 
-            if (activatedApplicationVersion == null || Consts.ApplicationVersion <= activatedApplicationVersion)
+            if (activatedApplicationVersion == null || Consts.ApplicationVersion > activatedApplicationVersion)
             {
                 var itemsMigration = new[]
                     {

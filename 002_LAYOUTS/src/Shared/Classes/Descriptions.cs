@@ -9,9 +9,7 @@ namespace NorraNo
         public static void SetStartupScript(object thisClass, System.Web.UI.Page page, string scriptCode)
         {
             page.ClientScript.RegisterStartupScript(
-            thisClass.GetType(), "script" + mFreeIndex, "<script type=text/javascript>" + scriptCode + "</script>");
-        
-            mFreeIndex++;
+            thisClass.GetType(), "script" + System.Threading.Interlocked.Increment(ref mFreeIndex), "<script type=text/javascript>" + scriptCode + "</script>");
         }
 
         public static string GetScriptInBodyForEvent(string scriptCode)
