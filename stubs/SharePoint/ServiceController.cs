@@ -17,12 +17,15 @@ namespace System.ServiceProcess
         Paused
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string mName;
         private readonly string mMachineName;
 
         public ServiceController(string name, string machineName) { mName = name; mMachineName = machineName; }
+
+        // Holds no handle: the state is the stand-in farm's.
+        public void Dispose() { }
 
         public ServiceControllerStatus Status { get { return Instance().mStatus; } }
 

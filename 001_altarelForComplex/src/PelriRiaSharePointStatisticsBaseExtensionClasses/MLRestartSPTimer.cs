@@ -34,30 +34,32 @@ namespace PelriRia.SharePoint.Statistics.StsadmExtensions
                 try
                 {
                     string serverName = si.Server.DisplayName;
-                    ServiceController ctrl = new ServiceController(svcName, serverName);
-                    Console.WriteLine("Restarting Windows SharePoint Services Timer service on server {0}...", serverName);
+                    using (ServiceController ctrl = new ServiceController(svcName, serverName))
+                    {
+                        Console.WriteLine("Restarting Windows SharePoint Services Timer service on server {0}...", serverName);
 
-                    Console.WriteLine("The Windows SharePoint Services Timer service is stopping.");
-                    if (ctrl.Status != ServiceControllerStatus.Running)
-                    {
-                        Console.WriteLine("Can't restart Windows SharePoint Services Timer service. It must be enabled and running.");
-                        continue;
-                    }
-                    if (ctrl.Status != ServiceControllerStatus.Stopped && ctrl.Status != ServiceControllerStatus.StopPending)
-                    {
-                        ctrl.Stop();
-                        ctrl.WaitForStatus(ServiceControllerStatus.Stopped);
-                    }
-                    Console.WriteLine("The Windows SharePoint Services Timer service was stopped successfully.");
+                        Console.WriteLine("The Windows SharePoint Services Timer service is stopping.");
+                        if (ctrl.Status != ServiceControllerStatus.Running)
+                        {
+                            Console.WriteLine("Can't restart Windows SharePoint Services Timer service. It must be enabled and running.");
+                            continue;
+                        }
+                        if (ctrl.Status != ServiceControllerStatus.Stopped && ctrl.Status != ServiceControllerStatus.StopPending)
+                        {
+                            ctrl.Stop();
+                            ctrl.WaitForStatus(ServiceControllerStatus.Stopped);
+                        }
+                        Console.WriteLine("The Windows SharePoint Services Timer service was stopped successfully.");
 
-                    Thread.Sleep(1000);
-                    Console.WriteLine("The Windows SharePoint Services Timer service is starting.");
-                    if (ctrl.Status == ServiceControllerStatus.Stopped || ctrl.Status == ServiceControllerStatus.StopPending)
-                    {
-                        ctrl.Start();
-                        ctrl.WaitForStatus(ServiceControllerStatus.Running);
+                        Thread.Sleep(1000);
+                        Console.WriteLine("The Windows SharePoint Services Timer service is starting.");
+                        if (ctrl.Status == ServiceControllerStatus.Stopped || ctrl.Status == ServiceControllerStatus.StopPending)
+                        {
+                            ctrl.Start();
+                            ctrl.WaitForStatus(ServiceControllerStatus.Running);
+                        }
+                        Console.WriteLine("The Windows SharePoint Services Timer service was started successfully.");
                     }
-                    Console.WriteLine("The Windows SharePoint Services Timer service was started successfully.");
                 }
                 catch (Exception exc)
                 {
