@@ -113,6 +113,16 @@ namespace NorraNo.Tests
             Assert.Contains("value=\"nightly review\"", edit);
             Assert.Contains("<option selected=\"selected\" value=\"Review\">", edit);
             Assert.Contains("<option selected=\"selected\" value=\"Day\">", edit);
+
+            // A name with markup characters is shown as text; a field is inserted at the CAML box's start.
+            view = SaveTask(NewTask("Review"), "totals < 100");
+            var display = mSite.Get(mTasks + "/DispForm.aspx?ID=" + Regex.Match(view, "<td class=\"ms-vb2\">totals &lt; 100</td>.*?DispForm.aspx\\?ID=(\\d+)").Groups[1].Value).html;
+            Assert.Contains("totals &lt; 100", display);
+            Assert.DoesNotContain("totals < 100", display);
+            html = PostBack(mNew, NewTask("Review"), "rbnListItemsQuery", "rbnListItemsQuery");
+            html = mSite.PostBack(mNew, html, new Dictionary<string, string> { { "__EVENTTARGET", "__Page" }, { "__EVENTARGUMENT", "__Page<;>btnFieldInsert<;>0" },
+                { ExampleSite.Name(html, "txtListItemsByQuery"), "<Where></Where>" } }).html;
+            Assert.Matches("txtListItemsByQuery\"[^>]*>\\s*&lt;FieldRef Name=&quot;[^<]*&lt;Where&gt;", html);
         }
 
         [Fact]
@@ -132,7 +142,9 @@ namespace NorraNo.Tests
             Assert.Contains("Priority", page);
             var comment = Regex.Match(page, "<textarea[^>]*name=\"([^\"]*)\"").Groups[1].Value;
             var today = Regex.Match(page, "type=\"radio\" name=\"([^\"]*)\" value=\"([^\"]*)\" /><label[^>]*>Today<");
-            PostBack(parameters, page, "btnSave", "OK", new Dictionary<string, string> { { System.Web.HttpUtility.HtmlDecode(comment), "check the totals" },
+            var priority = Regex.Match(page, "<select[^>]*name=\"([^\"]*)\"").Groups[1].Value;
+            PostBack(parameters, page, "btnSave", "OK", new Dictionary<string, string> { { System.Web.HttpUtility.HtmlDecode(comment), "check the totals & taxes" },
+                { System.Web.HttpUtility.HtmlDecode(priority), "High" },
                 { System.Web.HttpUtility.HtmlDecode(today.Groups[1].Value), today.Groups[2].Value } });
 
             html = mSite.PostBack(mNew, html, new Dictionary<string, string> { { "__EVENTTARGET", "" }, { "__EVENTARGUMENT", "" } }).html;
@@ -142,6 +154,8 @@ namespace NorraNo.Tests
             Assert.Contains("Order 2", display);
             Assert.Contains("check the totals", display);
             Assert.Contains("&gt[today]&lt/due", display);
+            Assert.Contains("&gtcheck the totals &amp; taxes&lt/comment", display);
+            Assert.Contains("&gtHigh&lt/priority", display);
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace My
 
         public static string CodeSetTitleSharepointListDialog(string title)
         {
-            return "document.title = \"" + title + "\";";
+            return "document.title = " + HttpUtility.JavaScriptStringEncode(title, true) + ";";
         }
 
         public static string CodeDoOpenInNewWindow(string url, int width, int height) 

@@ -38,10 +38,11 @@ namespace My
                     
                     if(xomlWfconfig != null && xomlWfconfig.Exists)
                     {
-                        Stream st = xomlWfconfig.OpenBinaryStream();
-                        byte[] inputBytes = new byte[st.Length];
-                        st.Read(inputBytes, 0, (int)st.Length);
-                        string xml = Encoding.Default.GetString(inputBytes);
+                        string xml;
+                        using (StreamReader reader = new StreamReader(xomlWfconfig.OpenBinaryStream(), Encoding.UTF8, true))
+                        {
+                            xml = reader.ReadToEnd();
+                        }
 
 						if(Consts.mDebug)
                         {
@@ -274,7 +275,7 @@ namespace My
                         .Select
                         (
                         	a =>
-                            " <" + (extendedParams ? "d:" : "") + a.bin.parameterName + (String.IsNullOrEmpty(a.parameterValue.mVal1) ? "" : " " + a.parameterValue.mVal1) + ">" + a.parameterValue.mVal2 + "</" + (extendedParams ? "d:" : "") + a.bin.parameterName + ">"
+                            " <" + (extendedParams ? "d:" : "") + a.bin.parameterName + (String.IsNullOrEmpty(a.parameterValue.mVal1) ? "" : " " + a.parameterValue.mVal1) + ">" + System.Security.SecurityElement.Escape(a.parameterValue.mVal2) + "</" + (extendedParams ? "d:" : "") + a.bin.parameterName + ">"
                         )
                         .ToArray(), Environment.NewLine
                       )
@@ -424,10 +425,11 @@ namespace My
         public static int TimeSpanMonth(DateTime lower, DateTime greater)
         {
             int ret = 0;
+            DateTime start = lower;
 
             while (true)
             {
-                lower = lower.AddMonths(1);
+                lower = start.AddMonths(ret + 1);
 
                 if (lower > greater)
                 {
@@ -443,10 +445,11 @@ namespace My
         public static int TimeSpanYear(DateTime lower, DateTime greater)
         {
             int ret = 0;
+            DateTime start = lower;
 
             while (true)
             {
-                lower = lower.AddYears(1);
+                lower = start.AddYears(ret + 1);
 
                 if (lower > greater)
                 {
@@ -675,7 +678,7 @@ namespace My
 
         public static void RefreshPage(HttpContext httpContext)
         {
-            httpContext.Response.Redirect(HttpContext.Current.Request.UrlReferrer.AbsoluteUri, false);
+            httpContext.Response.Redirect((httpContext.Request.UrlReferrer ?? httpContext.Request.Url).AbsoluteUri, false);
         }
                                     
         #endregion

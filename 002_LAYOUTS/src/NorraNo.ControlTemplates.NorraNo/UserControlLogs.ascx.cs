@@ -55,7 +55,9 @@ namespace NorraNo.ControlTemplates.NorraNo
         protected void FilterChanged(object sender, EventArgs e)
         {
             var spList = My.Shared.GetList(mSPWebCurrent, My.Consts.ListLogs.mTitle(mListsLevel));
-            var viewsToDelete = (from it in spList.Views.Cast<SPView>() where !it.DefaultView select it).ToArray();
+            // Each user's filter has a view of its own.
+            var viewTitle = "currentFilter" + mSPWebCurrent.CurrentUser.ID;
+            var viewsToDelete = (from it in spList.Views.Cast<SPView>() where !it.DefaultView && it.Title == viewTitle select it).ToArray();
             for (int i = 0; i < viewsToDelete.Length; i++)
             {
                 spList.Views.Delete(viewsToDelete[i].ID);
@@ -66,7 +68,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             var query = string.Format("<OrderBy><FieldRef Name=\"{0}\" Ascending=\"FALSE\"/></OrderBy><Where><And><Geq><FieldRef Name=\"{0}\"/><Value Type=\"Number\">{1}</Value></Geq><Leq><FieldRef Name=\"{0}\"/><Value Type=\"Number\">{2}</Value></Leq></And></Where>",
                 My.Consts.ListLogs.mColumnDateTimeTicks, dtpFilterDateFrom.SelectedDate.Date.Ticks, dtpFilterDateTo.SelectedDate.Date.AddDays(1).Ticks);
 
-            SPView filteredSPView = spList.Views.Add("currentFilter", spList.DefaultView.ViewFields.ToStringCollection(), query, (uint)itemsPerPage, (itemsPerPage != 0), false);
+            SPView filteredSPView = spList.Views.Add(viewTitle, spList.DefaultView.ViewFields.ToStringCollection(), query, (uint)itemsPerPage, (itemsPerPage != 0), false);
             My.Threading.Update(filteredSPView);
             My.Threading.Update(spList);
 

@@ -59,7 +59,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                             cmb.Items.AddRange(choices.Select(it => new ListItem() { Text = it.mVal1, Value = it.mVal2 }).ToArray());
                             cmb.SelectedIndex = cmb.Items.Cast<ListItem>().ToList().IndexOf(cmb.Items.Cast<ListItem>().Where(it => it.Value == workflowParameterValue.mVal2).FirstOrDefault());
                             controls = new[] { cmb };
-                            mWorkflowParametersGetValues[ind] = () => new ValuesGroup<string, string>() { mVal1 = "", mVal2 = cmb.SelectedItem == null ? "" : cmb.SelectedItem.Text };
+                            mWorkflowParametersGetValues[ind] = () => new ValuesGroup<string, string>() { mVal1 = "", mVal2 = cmb.SelectedItem == null ? "" : cmb.SelectedItem.Value };
                             break;
 
                         default:

@@ -95,7 +95,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             }
             set
             {
-                cmbDays.SelectedIndex = cmbDays.Items.Count - 1;
+                if (value) cmbDays.SelectedIndex = cmbDays.Items.Count - 1;
             }
         }
 

@@ -27,7 +27,11 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         try
         {
-          listUrl = My.Shared.ToString(pageParams["Source"]);
+          // Only a page of this server is a return target.
+          Uri sourceUri;
+          listUrl = Uri.TryCreate(Request.Url, My.Shared.ToString(pageParams["Source"]), out sourceUri)
+                    && Uri.Compare(sourceUri, Request.Url, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
+                    ? sourceUri.AbsoluteUri : "";
 
           var listsLevel = GetListsLevel(listUrl);
           var hpsCustomAction = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams["HPSCustomAction"]);
@@ -57,7 +61,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             }
             else if (hpsCustomAction == My.ListTasksMenuItems.Stop_instances)
             {
-              returnUrl = My.Shared.GetWebAbsoluteUrl(mSPWebCurrent) + My.Consts.ListTaskInstances.mPath(listsLevel) + "?FilterField1=" + My.Consts.ListTaskInstances.mColumnTaskName + "&FilterValue1=" + My.Shared.ToString(spListItem[My.Consts.ListTaskInstances.mColumnTaskName]);
+              returnUrl = My.Shared.GetWebAbsoluteUrl(mSPWebCurrent) + My.Consts.ListTaskInstances.mPath(listsLevel) + "?FilterField1=" + My.Consts.ListTaskInstances.mColumnTaskName + "&FilterValue1=" + HttpUtility.UrlEncode(My.Shared.ToString(spListItem[My.Consts.ListTaskInstances.mColumnTaskName]));
             }
             else if (hpsCustomAction == My.ListTasksMenuItems.Stop_instance)
             {

@@ -95,9 +95,9 @@ namespace NorraNo.ControlTemplates.NorraNo
                 {
                     if (this.cmbSites.Items.Count == 0)
                     {
-                        this.cmbSites.Items.AddRange(this.mSPSiteCurrent.AllWebs.Cast<Microsoft.SharePoint.SPWeb>().Select(it => new ListItem() { Text = it.Title, Value = it.ID.ToString() }).ToArray());
+                        this.cmbSites.Items.AddRange(this.mSPSiteCurrent.AllWebs.Cast<Microsoft.SharePoint.SPWeb>().Select(it => { using (it) return new ListItem() { Text = it.Title, Value = it.ID.ToString() }; }).ToArray());
                     }
-                    return this.mSPSiteCurrent.AllWebs.Cast<Microsoft.SharePoint.SPWeb>().Where(it => it.ID == My.Shared.TryParse<System.Guid>(My.Shared.ToString(this.cmbSites.SelectedItem.Value))).FirstOrDefault();
+                    return My.Shared.GetWeb(this.mSPSiteCurrent, My.Shared.TryParse<System.Guid>(My.Shared.ToString(this.cmbSites.SelectedItem.Value)) ?? System.Guid.Empty);
                 }
                 else
                 {
@@ -1132,7 +1132,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         /// </summary>
         void FillViewControlsInfo()
         {
-            this.lblDispTaskName.Text = this.txtTaskName.Text;
+            this.lblDispTaskName.Text = System.Web.HttpUtility.HtmlEncode(this.txtTaskName.Text);
             this.lblDispSites.Text = this.cmbSites.SelectedItem == null ? "" : cmbSites.SelectedItem.Text;
             this.lblDispWorkFlows.Text = this.cmbWorkFlowAssociations.SelectedItem == null ? "" : cmbWorkFlowAssociations.SelectedItem.Text;
             this.lblDispListViews.Text = cmbListViews.SelectedItem == null ? "" : cmbListViews.SelectedItem.Text;
@@ -1190,9 +1190,9 @@ namespace NorraNo.ControlTemplates.NorraNo
                     string monthDayFormat = culture.DateTimeFormat.MonthDayPattern;   // For InvariantCulture = "MMMM dd"
                     var indFirstD = monthDayFormat.IndexOf("d");
                     var indLastD = monthDayFormat.LastIndexOf("d");
-                    var spacesText = monthDayFormat.Substring(indLastD, monthDayFormat.Length - indLastD - 1);
+                    var spacesText = monthDayFormat.Substring(indLastD + 1);
                     text = (isLastDaySelected.Value
-                        ? dateTimeParsed.ToString(monthDayFormat.Substring(0, indFirstD)) + (indFirstD == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (spacesText == "" ? "" : dateTimeParsed.ToString(spacesText))
+                        ? (indFirstD == 0 ? "" : dateTimeParsed.ToString(monthDayFormat.Substring(0, indFirstD))) + (indFirstD == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (spacesText == "" ? "" : dateTimeParsed.ToString(spacesText))
                         : dateTimeParsed.ToString(monthDayFormat))
                         + " " + My.TimeDicts.GetTimeString(dateTimeParsed.Hour, dateTimeParsed.Minute);
                     break;

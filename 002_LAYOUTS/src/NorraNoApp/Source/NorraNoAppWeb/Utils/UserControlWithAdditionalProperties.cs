@@ -34,7 +34,8 @@ namespace My
             get
             {
                 var spWeb = SPContext.Current.Web;
-                spWeb.AllowUnsafeUpdates = true;
+                // A postback's updates keep SharePoint's form digest check.
+                spWeb.AllowUnsafeUpdates = Request.HttpMethod == "GET";
                 return spWeb;
             }
         }
