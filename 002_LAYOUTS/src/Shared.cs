@@ -70,6 +70,7 @@ namespace My
                 }
                 Thread.Sleep(cycleInterval);
             }
+            Thread.Sleep(interval % cycleInterval);
         }
         public static string ListFieldAdd(SPFieldCollection spFieldCollection, string name, string displayName, bool Required, string strFieldType)
         {
@@ -209,11 +210,11 @@ namespace My
         {
             int currentCaretPosition = 0;
             int calculatedCaretPosition = 0;
-            do
+            while (calculatedCaretPosition < javaCaretPosition && currentCaretPosition < text.Length)
             {
                 calculatedCaretPosition += text[currentCaretPosition] == '\r' ? 0 : 1;
                 currentCaretPosition++;
-            } while (calculatedCaretPosition < javaCaretPosition && currentCaretPosition < text.Length);
+            }
             return currentCaretPosition;
         }
         public static int ConvertToCaretPositionJava(string text, int caretPosition)
@@ -392,7 +393,8 @@ namespace My
         }
         public static string GetCountWordEnd(int number)
         {
-            switch (number)
+            // 11th, 12th, 13th, but 21st, 22nd, 23rd.
+            switch (number % 100 / 10 == 1 ? 0 : number % 10)
             {
                 case 1:
                     return "st";
@@ -451,8 +453,9 @@ namespace My
                     };
                     SPSecurity.RunWithElevatedPrivileges(DF1);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    LogOSWriteError("Failed to recreate list 'tasks' menu for list item." + System.Environment.NewLine + "spWeb=" + webUrl, ex);
                 }
             }
         }

@@ -94,6 +94,25 @@ namespace NorraNo.Tests
         }
 
         [Fact]
+        public void HourNamesStayDistinctInACultureWithoutAmPmDesignators()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            var noDesignators = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            noDesignators.DateTimeFormat.AMDesignator = noDesignators.DateTimeFormat.PMDesignator = "";
+            System.Threading.Thread.CurrentThread.CurrentCulture = noDesignators;
+            try
+            {
+                My.TimeDicts.RefreshTimeDicts();
+                Assert.Equal(24, My.TimeDicts.Hours.Count);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                My.TimeDicts.RefreshTimeDicts();
+            }
+        }
+
+        [Fact]
         public void WorkflowAssociationPropertiesFromWfconfig()
         {
             var info = My.Shared.GetWorkflowAssociationPropertiesInfo(

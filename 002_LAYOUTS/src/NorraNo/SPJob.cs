@@ -651,17 +651,25 @@ namespace NorraNo
 
                                             Thread workflowStartThread = new Thread(() =>
                                             {
-                                                Int_StartWorkflowsAndLogging(siteGuid,
-                                                    webTaskLogsPropertiesGuid,
-                                                    listsLevel, taskName,
-                                                    spWorkflowAssociationGuid, eventData, scheduleTimeIndex,
-                                                    startStepIndex, spListItemLogTaskStartedId,
-                                                    logLevel,
-                                                    spListItemTaskInstanceId,
-                                                    realTimeLogging,
-                                                    writeProgressStepIndex,
-                                                    new[] { dataForRun }, pageLogsUrl,
-                                                    exitFlags.startWorkflowThreadsExitFlagRef);
+                                                try
+                                                {
+                                                    Int_StartWorkflowsAndLogging(siteGuid,
+                                                        webTaskLogsPropertiesGuid,
+                                                        listsLevel, taskName,
+                                                        spWorkflowAssociationGuid, eventData, scheduleTimeIndex,
+                                                        startStepIndex, spListItemLogTaskStartedId,
+                                                        logLevel,
+                                                        spListItemTaskInstanceId,
+                                                        realTimeLogging,
+                                                        writeProgressStepIndex,
+                                                        new[] { dataForRun }, pageLogsUrl,
+                                                        exitFlags.startWorkflowThreadsExitFlagRef);
+                                                }
+                                                catch (Exception exception)
+                                                {
+                                                    dataForRun.mVal5 = My.Shared.ExceptionGetMessageWithStack(exception);
+                                                    My.Shared.LogOSWriteError("workflowStartThread", exception);
+                                                }
                                             })
                                             {
                                                 Name = "workflowStartThread. index=" + inProgressStepIndex + ". spListItemId=" + dataForRun.mVal1
@@ -906,7 +914,7 @@ namespace NorraNo
                                 DateTime dateTimeStartedUtc = DateTime.UtcNow;
                                 SPWorkflow[] spWorkflowsBefore = My.Shared.GetWorkflows(spWebWorkflowExecuteRef.mVal1, workflowAssociationInfo, spListItemId);
                                 DateTime? dateTimeLastWorkflow = spWorkflowsBefore
-                                    .OrderBy(it => it.Created)
+                                    .OrderByDescending(it => it.Created)
                                     .Select(it => (DateTime?)it.Created)
                                     .FirstOrDefault();
                                 string[] lastWorkflowsStatusUrls = spWorkflowsBefore

@@ -84,11 +84,13 @@ namespace My
             {
                 try
                 {
-                    var buf2 = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, System.Environment.MachineName);
-                    var buf3 = buf2.OpenSubKey(@"Control Panel\International");
-                    var buf4 = buf3.GetValue("sShortTime", "h");
-                    var buf5 = buf4.ToString();
-                    mHour12 = buf5.Contains("h");
+                    using (var buf2 = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, System.Environment.MachineName))
+                    using (var buf3 = buf2.OpenSubKey(@"Control Panel\International"))
+                    {
+                        var buf4 = buf3.GetValue("sShortTime", "h");
+                        var buf5 = buf4.ToString();
+                        mHour12 = buf5.Contains("h");
+                    }
                 }
                 catch
                 {
@@ -109,7 +111,8 @@ namespace My
                 .Select(ind => new
                 {
                     hour = ind,
-                    str = new DateTime(DateTime.Now.Year, 1, 1, ind, 0, 0).ToString(mHour12 ? "hh tt" : "HH")
+                    // Without distinct AM/PM designators the 12-hour names would repeat.
+                    str = new DateTime(DateTime.Now.Year, 1, 1, ind, 0, 0).ToString(mHour12 && System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AMDesignator != System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.PMDesignator ? "hh tt" : "HH")
                 })
                 .ToDictionary(p => p.str, el => el.hour);
             mHoursRev = mHours.ToDictionary(p => p.Value, el => el.Key);

@@ -46,7 +46,8 @@ namespace My {
             var guid = Guid.NewGuid();
             var guidString = guid.ToString("N");
             viewState[mViewStateParameterName] = guidString;
-            mStaticVariables[guid] = thisControl;
+            // Kept while the page is in use: its postbacks fail past SharePoint's form digest lifetime (30 minutes) anyway.
+            System.Web.HttpRuntime.Cache.Insert(mViewStateParameterName + guidString, thisControl, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(30));
         }
         public T GetVariables(System.Web.UI.StateBag viewState) { return GetVariables(GetVariablesGuid(viewState)); }
         public T GetVariables(string variablesGuidString) {
@@ -54,10 +55,7 @@ namespace My {
             return GetVariables(guid == null ? Guid.Empty : guid.Value);
         }
         public T GetVariables(Guid variablesGuid) {
-            if (!mStaticVariables.Keys.Contains(variablesGuid)) {
-                return null;
-            }
-            return mStaticVariables[variablesGuid];
+            return System.Web.HttpRuntime.Cache[this.GetType().FullName + variablesGuid.ToString("N")] as T;
         }
         public string GetVariablesGuid(System.Web.UI.StateBag viewState) {
             if (!viewState.Keys.Cast<object>().Contains(mViewStateParameterName)) {
@@ -65,7 +63,6 @@ namespace My {
             }
             return Shared.ToString<object>(viewState[mViewStateParameterName]);
         }
-        private Dictionary<Guid, T> mStaticVariables = new Dictionary<Guid, T>();
     }
 }
 

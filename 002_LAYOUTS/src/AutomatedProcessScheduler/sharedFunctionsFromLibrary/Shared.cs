@@ -219,7 +219,7 @@ namespace My
                         }
                         funcExecuteWeb(spSite, spWebTaskLogsProperties, listsLevel);
                     });
-                    spWebsForDispose.AddRange(spWebsTaskLogsPropertiesFiltered.Select(it => it.mVal1).ToArray());
+                    spWebsForDispose.AddRange(spWebsTaskLogsProperties.Select(it => it.mVal1).ToArray());
                 }
                 catch (Exception ex2)
                 {
@@ -227,6 +227,7 @@ namespace My
                     LogOSWriteError("Execute site.", ex2);
                 }
             });
+            DisposeObjects(spWebsForDispose.ToArray());
         }
 
         // Integral check for execute task.

@@ -41,6 +41,7 @@ namespace My
                         }
                         continue;
                     }
+                    return exSPException;
                 }
                 break;
             }
@@ -49,18 +50,20 @@ namespace My
 
         public static void Update(SPView spObject)
         {
-            TryUpdate(delegate()
+            var ex = TryUpdate(delegate()
             {
                 spObject.Update();
             });
+            if (ex != null) throw ex;
         }
 
         public static void Update(SPList spObject)
         {
-            TryUpdate(delegate()
+            var ex = TryUpdate(delegate()
             {
                 spObject.Update();
             });
+            if (ex != null) throw ex;
         }
 
         public static class List
@@ -128,7 +131,8 @@ namespace My
                                         SPList spList = My.Shared.GetList(spWeb, listTitle);
                                         exceptionDescription = "spWeb=" + My.Shared.GetWebAbsoluteUrl(spWeb) + Environment.NewLine +
                                                 "spList=" + spList.Title;
-                                        SPListItem spListItem = null;
+                                        // A retry takes the item that the first try saved.
+                                        SPListItem spListItem = spListItemId == -1 ? null : My.Shared.GetListItem(spList, spListItemId);
                                         if (spListItem == null)
                                         {
                                             spListItem = spList.Items.Add();
@@ -174,6 +178,7 @@ namespace My
         		        catch (Exception ex)
                 		{
                             My.Shared.LogOSWriteError("Item add." + Environment.NewLine + exceptionDescription, ex);
+                            throw;
                 		}
                     }
                 );
@@ -290,6 +295,7 @@ namespace My
         		        catch (Exception ex)
                 		{
                             My.Shared.LogOSWriteError("Item update." + Environment.NewLine + exceptionDescription, ex);
+                            throw;
                 		}
                     }
                 );
@@ -401,6 +407,7 @@ namespace My
         		        catch (Exception ex)
                 		{
                             My.Shared.LogOSWriteError("Item delete." + Environment.NewLine + exceptionDescription, ex);
+                            throw;
                 		}
                     }
                 );

@@ -90,7 +90,7 @@ namespace My {
             spSite = GetSite(requestUrl);
             string requestUrlLowerWithoutSiteUrl = GetRelativeUrlFromAbsoluteUrl(requestUrlLower, GetServerUrl(requestUrlLower));
             SPWeb[] spWebs = GetWebsOfSitesNoCheck(new SPSite[] {
-                            spSite});
+                            spSite}) ?? new SPWeb[0];
             spWeb = (from it in spWebs
                     select new{
                         it, webUrlLower = GetWebRelativeUrl(it).ToLower()} into it2
@@ -100,6 +100,7 @@ namespace My {
                                 select it3).Count() descending
                     orderby it2.webUrlLower.Length descending
                     select it2.it).FirstOrDefault();
+            DisposeObjects(spWebs.Except(new[] { spWeb }).ToArray());
         }
         
         public static SPSolution GetCurrentSolution(SPFarm spFarm) {
@@ -117,7 +118,7 @@ namespace My {
                         select (from SPSite site in webApplication.Sites
                                 select site).ToArray()
                     from it in sites
-                    select it).Select(it => GetSite(it.ID)).ToArray();
+                    select it).Select(it => { using (it) return GetSite(it.ID); }).ToArray();
         }
         
         public static SPWeb[] GetWebsOfSitesNoCheck(SPSite[] spSites) {
@@ -244,7 +245,7 @@ namespace My {
         }
         
         public static T[][] SplitElements<T>(T[] elements, int blockSizeParam) {
-            int blockSize = (blockSizeParam <= 0) ? elements.Length : blockSizeParam;
+            int blockSize = (blockSizeParam <= 0) ? Math.Max(elements.Length, 1) : blockSizeParam;
             decimal totalBlocksDiv = (decimal)elements.Length / (decimal)blockSize;
             int count = (Math.Truncate(totalBlocksDiv) == totalBlocksDiv) ? (int)totalBlocksDiv : ((int)totalBlocksDiv) + 1;
             return (from ind in new object[count].Select((it, index) => index)

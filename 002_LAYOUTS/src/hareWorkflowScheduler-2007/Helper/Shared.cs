@@ -81,9 +81,11 @@ namespace My
                         {
                             try
                             {
-                                EventLog log = new EventLog();
-                                log.Source = "HarePoint Workflow Scheduler";
-                                log.WriteEntry(eventText.ToString(), eventType);
+                                using (EventLog log = new EventLog())
+                                {
+                                    log.Source = "HarePoint Workflow Scheduler";
+                                    log.WriteEntry(eventText.ToString(), eventType);
+                                }
                             }
                             catch
                             {

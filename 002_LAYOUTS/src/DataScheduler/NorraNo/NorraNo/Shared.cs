@@ -159,7 +159,7 @@ namespace My
 			var parameterOfIdName = "ID";
 
 			var keys = httpRequest.Params.AllKeys.ToList();
-			var keySensitive = keys.Contains(parameterOfIdName);
+			var keySensitive = keys.Contains(parameterOfIdName, StringComparer.OrdinalIgnoreCase);
 			if (keySensitive == false) return -1;
 
 			var val = Shared.ToString(httpRequest.Params[parameterOfIdName]);
@@ -257,7 +257,7 @@ namespace My
 
             if ((typeT == typeof(float)) || (typeT == typeof(double)) || (typeT == typeof(decimal)))
             {
-                if (val.Where(it => it == ',').Count() > 1) val = val.Replace(",", "");
+                if (val.Where(it => it == ',').Count() > 1 || val.IndexOf(',') < val.IndexOf('.')) val = val.Replace(",", "");
                 if (val.Where(it => it == '.').Count() > 1) val = val.Replace(".", "");
                 val = val.Replace(",", ".");
 
