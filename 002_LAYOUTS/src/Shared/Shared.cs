@@ -55,7 +55,7 @@ namespace My {
             return GetVariables(guid == null ? Guid.Empty : guid.Value);
         }
         public T GetVariables(Guid variablesGuid) {
-            return System.Web.HttpRuntime.Cache[this.GetType().FullName + variablesGuid.ToString("N")] as T;
+            return System.Web.HttpRuntime.Cache[mViewStateParameterName + variablesGuid.ToString("N")] as T;
         }
         public string GetVariablesGuid(System.Web.UI.StateBag viewState) {
             if (!viewState.Keys.Cast<object>().Contains(mViewStateParameterName)) {
