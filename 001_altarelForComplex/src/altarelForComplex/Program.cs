@@ -13,10 +13,10 @@ namespace PelriRia.SharePoint.Statistics.altarel
                 ShowCommandLineError();
                 return -2;
             }
-            string arg1 = args[0];
+            string option = args[0];
             string command = args[1];
 
-            if (arg1 != "-o" || command != "mlstrestartsptimer")
+            if (option != "-o" || command != "mlstrestartsptimer")
             {
                 ShowCommandLineError();
                 return -2;
