@@ -74,7 +74,7 @@ namespace NorraNo
             My.LogLevel logLevel;
             int days;
             My.Shared.GetSettingsLogs(web, listsLevel, out logLevel, out days, out maximumLines);
-            logStoragePeriod = logStoragePeriod = new TimeSpan(days, 0, 0, 0);
+            logStoragePeriod = new TimeSpan(days, 0, 0, 0);
             var spList = My.Shared.GetList(web, My.Consts.ListLogs.mTitle(listsLevel));
             var spListItems = My.Shared.GetListItems(spList);
             var spListItemsOrdered = spListItems.Select(it => new { it = it, tmp = it["Created"] }).Where(a => (a.tmp != null)).Select(a => new { a = a, dateTime = (DateTime)a.tmp }).OrderByDescending(a => a.dateTime).Select(a => a.a.it).ToArray();

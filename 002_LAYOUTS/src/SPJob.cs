@@ -318,7 +318,7 @@ namespace NorraNo
                         if (logEventAndStartTimeAndStepIndex.mVal1 != My.LogEvent.Started &&
                             logEventAndStartTimeAndStepIndex.mVal1 != My.LogEvent.Restarted)
                         {
-                            bool is_controlsEnabled = false;
+                            bool isOtherPeriodicity = false;
                             switch (periodicity)
                             {
                                 case My.Periodicity.Year:
@@ -342,11 +342,11 @@ namespace NorraNo
                                     isOverdue = tsDifference1.TotalMinutes >= recurs;
                                     break;
                                 default:
-                                    is_controlsEnabled = true;
+                                    isOtherPeriodicity = true;
                                     break;
                             }
 
-                            if (!is_controlsEnabled)
+                            if (!isOtherPeriodicity)
                             {
                                 isOverdue = isOverdue ||
                                     ((dateTimeLastRun == null) && (tsDifference1.TotalMinutes > 1));
@@ -499,8 +499,7 @@ namespace NorraNo
                         My.Shared.GetWorkflowParamValuesUpdated(spWebTaskLogsPropertiesRef.mVal1, listsLevel, workflowAssociationInfo, My.Shared.ToString(spListItemTask["eventDataParamValues"]),
                             it => eventData = it);
 
-                        bool realTimeLogging0 = My.Shared.TryParse<bool>(My.Shared.ToString(spListItemTask["realTimeLogging"])) ?? false;
-                        realTimeLogging = realTimeLogging0;
+                        realTimeLogging = My.Shared.TryParse<bool>(My.Shared.ToString(spListItemTask["realTimeLogging"])) ?? false;
                     }
                     catch (Exception exception)
                     {
@@ -603,7 +602,7 @@ namespace NorraNo
 
                     My.SiteAndWebDispose.Dispose();
 
-                    ThreadStart threadCancelWorkflowsParameterizedThreadStart = null;
+                    ThreadStart threadCancelWorkflowsThreadStart = null;
                     Action<My.ValuesGroup<int, int, Thread, Guid?, string>[]> datasForRunsSplittedBlockAction = null;
 
                     var exitFlags = new
@@ -615,9 +614,9 @@ namespace NorraNo
                     Thread threadCancelWorkflows = null;
                     try
                     {
-                        if (threadCancelWorkflowsParameterizedThreadStart == null)
+                        if (threadCancelWorkflowsThreadStart == null)
                         {
-                            threadCancelWorkflowsParameterizedThreadStart = () =>
+                            threadCancelWorkflowsThreadStart = () =>
                             {
 
                                 Int_StopWorkflowsOnUserAction(siteGuid, webTaskLogsPropertiesGuid,
@@ -628,7 +627,7 @@ namespace NorraNo
                                 My.SiteAndWebDispose.Dispose();
                             };
                         }
-                        threadCancelWorkflows = new Thread(threadCancelWorkflowsParameterizedThreadStart)
+                        threadCancelWorkflows = new Thread(threadCancelWorkflowsThreadStart)
                         {
                             Name = "threadCancelWorkflows"
                         };
@@ -743,12 +742,12 @@ namespace NorraNo
                         My.LogEvent logEvent = My.LogEvent.Completed;
                         DateTime dateTime = DateTime.Now;
 
-                        KeyValuePair<DateTime, bool>[] dateTimeAndEvenryMonths = My.Shared.GetScheduleTimes(spListItemTask2);
+                        KeyValuePair<DateTime, bool>[] scheduleTimes = My.Shared.GetScheduleTimes(spListItemTask2);
 
                         DateTime?[] dateTimesLastRuns = My.Shared.ConvertFromDateTimesLastRun(My.Shared.ToString(spListItemTask2["lastRuns"]));
-                        if (dateTimesLastRuns.Length != dateTimeAndEvenryMonths.Length)
+                        if (dateTimesLastRuns.Length != scheduleTimes.Length)
                         {
-                            dateTimesLastRuns = new DateTime?[dateTimeAndEvenryMonths.Length];
+                            dateTimesLastRuns = new DateTime?[scheduleTimes.Length];
                         }
                         // Write now date last run.
                         if (scheduleTimeIndex != null)
@@ -800,9 +799,9 @@ namespace NorraNo
                             listsLevel, spListItemTaskId,
                             scheduleTimeIndex, null, logEvent, "Error occured (" + DateTime.Now.ToString() + ")", pageLogsUrl);
                     }
-                    catch (Exception exceptionProccess)
+                    catch (Exception exceptionProcess)
                     {
-                        My.Shared.LogOSWriteError("Exception process.", exceptionProccess);
+                        My.Shared.LogOSWriteError("Exception process.", exceptionProcess);
                     }
 
                     My.Shared.LogOSWriteError(
@@ -1171,7 +1170,7 @@ namespace NorraNo
 
         private static void Int_StopWorkflowsOnUserAction(Guid siteGuid, Guid webTaskLogsPropertiesGuid,
             Guid webWorkflowExecuteGuid, My.ListsLevel listsLevel, string taskName,
-            Guid spWorkflowAssiciationGuid, My.ValuesGroup<int, int, Thread, Guid?, string>[] datasForRuns,
+            Guid spWorkflowAssociationGuid, My.ValuesGroup<int, int, Thread, Guid?, string>[] datasForRuns,
             My.ValuesGroup<bool> startWorkflowThreadsExitFlagRef, My.ValuesGroup<bool> cancelWorkflowsExitFlagRef, bool checkOneTime)
         {
             My.ValuesGroup<SPSite> spSiteRef = new My.ValuesGroup<SPSite>();
@@ -1203,17 +1202,17 @@ namespace NorraNo
                             out spListItemTaskId, out exceptionMessage);
 
                     My.WorkflowAssociationInfo workflowAssociationInfo;
-                    Int_RefreshTaskStartInfo(spWebWorkflowExecuteRef.mVal1, spWorkflowAssiciationGuid,
+                    Int_RefreshTaskStartInfo(spWebWorkflowExecuteRef.mVal1, spWorkflowAssociationGuid,
                         out workflowAssociationInfo);
 
-                    SPList spListMergerRequests = My.Shared.GetList(spWebTaskLogsPropertiesRef.mVal1, My.Consts.ListTaskInstances.mTitle(listsLevel));
-                    var spListItemMergerRequests =
-                        My.Shared.GetListItem(spListMergerRequests,
+                    SPList spListTaskInstances = My.Shared.GetList(spWebTaskLogsPropertiesRef.mVal1, My.Consts.ListTaskInstances.mTitle(listsLevel));
+                    var spListItemTaskInstance =
+                        My.Shared.GetListItem(spListTaskInstances,
                         it => My.Shared.ToString(it[My.Consts.ListTaskInstances.mColumnTaskName]) == taskName);
                     bool isStopping = false;
-                    if (spListItemMergerRequests != null)
+                    if (spListItemTaskInstance != null)
                     {
-                        My.ListTaskInstancesStatus? taskInstanceStatus = My.Shared.TryParse<My.ListTaskInstancesStatus>(My.Shared.ToString(spListItemMergerRequests[My.Consts.ListTaskInstances.mColumnStatus]));
+                        My.ListTaskInstancesStatus? taskInstanceStatus = My.Shared.TryParse<My.ListTaskInstancesStatus>(My.Shared.ToString(spListItemTaskInstance[My.Consts.ListTaskInstances.mColumnStatus]));
                         isStopping = taskInstanceStatus == My.ListTaskInstancesStatus.Stopping;
                     }
 
@@ -1327,7 +1326,7 @@ namespace NorraNo
                 int maxCount = 100;
                 for (int i = 0; i < maxCount; i++)
                 {
-                    bool isErrorOccured = false;
+                    bool isWorkflowFound = false;
                     int spListItemTaskId;
                     string exceptionMessage;
                     Int_RefreshSiteAndWeb(siteGuid, webTaskLogsPropertiesGuid, spSiteRef, spWebTaskLogsPropertiesRef, spWebWorkflowExecuteRef, listsLevel, taskName,
@@ -1369,13 +1368,12 @@ namespace NorraNo
                     if (dataForRun.mVal4 != null)
                     {
                         thrRefreshLogItemStartedLinkCancelTrigger.mVal1 = true;
-                        isErrorOccured = true;
+                        isWorkflowFound = true;
                     }
 
-                    if (!isErrorOccured)
+                    if (!isWorkflowFound)
                     {
-                        int timerSleep = 10000;
-                        My.Shared.TimerSleep(timerSleep, () => thrRefreshLogItemStartedLinkCancelTrigger.mVal1);
+                        My.Shared.TimerSleep(10000, () => thrRefreshLogItemStartedLinkCancelTrigger.mVal1);
                     }
 
                     if (thrRefreshLogItemStartedLinkCancelTrigger.mVal1)
@@ -1493,7 +1491,7 @@ namespace NorraNo
             Guid siteGuid = spSiteRef.mVal1.ID;
             Guid spWebTaskLogsPropertiesGuid = spWebTaskLogsPropertiesRef.mVal1.ID;
 
-            int getItemIdFromInSPListItem = spListItem == null ? -1 : spListItem.ID;
+            int spListItemId = spListItem == null ? -1 : spListItem.ID;
             SPWorkflow spWorkflow = null;
             isCancelled = false;
             Guid spWorkflowAssociationId = workflowAssociationInfo.mSPWorkflowAssociation.Id;
@@ -1539,10 +1537,10 @@ namespace NorraNo
                 int spListItemTaskId;
                 Int_RefreshSiteAndWeb(siteGuid, spWebTaskLogsPropertiesGuid, spSiteRef, spWebTaskLogsPropertiesRef, spWebWorkflowExecuteRef,
                     listsLevel, taskName, out spListItemTaskId, out exceptionMessage);
-                Int_RefreshTaskStartInfo(spWebWorkflowExecuteRef.mVal1, spWorkflowAssociationId, getItemIdFromInSPListItem,
+                Int_RefreshTaskStartInfo(spWebWorkflowExecuteRef.mVal1, spWorkflowAssociationId, spListItemId,
                     out workflowAssociationInfo, out spListItem);
 
-                SPWorkflow[] spWorkflows = My.Shared.GetWorkflows(spWebWorkflowExecuteRef.mVal1, workflowAssociationInfo, getItemIdFromInSPListItem);
+                SPWorkflow[] spWorkflows = My.Shared.GetWorkflows(spWebWorkflowExecuteRef.mVal1, workflowAssociationInfo, spListItemId);
 
                 spWorkflow = spWorkflows.SingleOrDefault(it =>
                     it.InstanceId == spWorkflowId);
