@@ -43,7 +43,7 @@ namespace My
 				spUserCustomAction.Name = Name;
 
 			if (RegistrationId != null)
-				spUserCustomAction.RegistrationId = RegistrationId;;
+				spUserCustomAction.RegistrationId = RegistrationId;
 
 			spUserCustomAction.RegistrationType = RegistrationType;
 

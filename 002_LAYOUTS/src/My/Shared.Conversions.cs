@@ -32,8 +32,8 @@ namespace My
         {
             var keyName = Consts.mInstallerActionKeyName.ToLower();
             if (!((StringDictionary) scopeProperties).Keys.Cast<string>().Contains(keyName)) return InstallerActionKeyValue.Undefined;
-            var tmp = TryParse<InstallerActionKeyValue>(ToString(((StringDictionary) scopeProperties)[keyName]));
-            return tmp == null ? InstallerActionKeyValue.Undefined : tmp.Value;
+            var installerAction = TryParse<InstallerActionKeyValue>(ToString(((StringDictionary) scopeProperties)[keyName]));
+            return installerAction == null ? InstallerActionKeyValue.Undefined : installerAction.Value;
         }
         public static string GetLayoutsFolderRealtivePath()
         {
@@ -144,8 +144,8 @@ namespace My
         }
         public static void ConvertToSelectedItems(string spListItemSelectedItems, out ListItemsType listItemsType, out int? selectedListItemId, out string camlQuery)
         {
-            var tmp = spListItemSelectedItems.Split(new[] { GetDelimiter(1) }, StringSplitOptions.None);
-            if (tmp.Length != 3)
+            var values = spListItemSelectedItems.Split(new[] { GetDelimiter(1) }, StringSplitOptions.None);
+            if (values.Length != 3)
             {
                 listItemsType = ListItemsType.Undefined;
                 selectedListItemId = null;
@@ -153,10 +153,10 @@ namespace My
             }
             else
             {
-                var tmp2 = TryParse<ListItemsType>(tmp[0]);
-                listItemsType = tmp2 == null ? ListItemsType.CamlQuery : tmp2.Value;
-                selectedListItemId = TryParse<int>(tmp[1]);
-                camlQuery = ConvertFromBase64(tmp[2]);
+                var parsedListItemsType = TryParse<ListItemsType>(values[0]);
+                listItemsType = parsedListItemsType == null ? ListItemsType.CamlQuery : parsedListItemsType.Value;
+                selectedListItemId = TryParse<int>(values[1]);
+                camlQuery = ConvertFromBase64(values[2]);
             }
         }
 
@@ -179,18 +179,18 @@ namespace My
         {
             dateTime = null;
             isLastDay = null;
-            string[] tmp = dateScheduleString.Split(new[] { GetDelimiter(2) }, StringSplitOptions.None);
-            if (tmp.Length != 2)
+            string[] parts = dateScheduleString.Split(new[] { GetDelimiter(2) }, StringSplitOptions.None);
+            if (parts.Length != 2)
                 return;
-            var tmp1 = TryParse<long>(tmp[0]);
-            bool tmp2;
-            var tmp3 = Boolean.TryParse(tmp[1], out tmp2);
-            if (tmp1 == null || !tmp3)
+            var ticks = TryParse<long>(parts[0]);
+            bool isLastDayValue;
+            var isLastDayParsed = Boolean.TryParse(parts[1], out isLastDayValue);
+            if (ticks == null || !isLastDayParsed)
             {
                 return;
             }
-            dateTime = new DateTime(tmp1.Value);
-            isLastDay = tmp2;
+            dateTime = new DateTime(ticks.Value);
+            isLastDay = isLastDayValue;
         }
 
         public static DateTime?[] ConvertFromDateTimesLastRun(string spListItemLastRunValue)
@@ -326,18 +326,18 @@ namespace My
             logLevel = LogLevel.Normal;
             maximumDays = 30;
             maximumLines = 1000;
-            string[] tmp = ListPropertiesGetProperty(spWeb, listsLevel, "logsClearingParams").Split(new[] { GetDelimiter(1) }, StringSplitOptions.None);
-            if (tmp.Length == 3)
+            string[] values = ListPropertiesGetProperty(spWeb, listsLevel, "logsClearingParams").Split(new[] { GetDelimiter(1) }, StringSplitOptions.None);
+            if (values.Length == 3)
             {
-                LogLevel? tmp1 = TryParse<LogLevel>(tmp[0]);
-                if (tmp1 != null)
-                    logLevel = tmp1.Value;
-                int? tmp2 = TryParse<int>(tmp[1]);
-                if (tmp2 != null)
-                    maximumDays = tmp2.Value;
-                int? tmp3 = TryParse<int>(tmp[2]);
-                if (tmp3 != null)
-                    maximumLines = tmp3.Value;
+                LogLevel? parsedLogLevel = TryParse<LogLevel>(values[0]);
+                if (parsedLogLevel != null)
+                    logLevel = parsedLogLevel.Value;
+                int? parsedMaximumDays = TryParse<int>(values[1]);
+                if (parsedMaximumDays != null)
+                    maximumDays = parsedMaximumDays.Value;
+                int? parsedMaximumLines = TryParse<int>(values[2]);
+                if (parsedMaximumLines != null)
+                    maximumLines = parsedMaximumLines.Value;
             }
         }
         #endregion
@@ -372,8 +372,7 @@ namespace My
         }
         public static T GetEnumerableResult<T>(IEnumerable<T> enumerable, Func<IEnumerable<T>, T> func)
         {
-            var d = enumerable.Count();
-            if (d != 0)
+            if (enumerable.Count() != 0)
             {
                 return func(enumerable);
             }
@@ -412,7 +411,7 @@ namespace My
         /// </summary>
         public static void ListTasksItemMenuItemsRecreate(SPSite spSiteParam, SPWeb spWebParam, ListsLevel listsLevel, SPListItem spListItemParam)
         {
-            SPSecurity.CodeToRunElevated DF1 = null;
+            SPSecurity.CodeToRunElevated codeToRunElevated = null;
             {
                 Guid siteGuid = spSiteParam.ID;
                 Guid webGuid = spWebParam.ID;
@@ -421,8 +420,8 @@ namespace My
                 var spListItemId = spListItemParam.ID;
                 try
                 {
-                    if (DF1 == null)
-                        DF1 = delegate
+                    if (codeToRunElevated == null)
+                        codeToRunElevated = delegate
                     {
                         using (var spSite = GetSite(siteGuid))
                         {
@@ -451,7 +450,7 @@ namespace My
                         }
 
                     };
-                    SPSecurity.RunWithElevatedPrivileges(DF1);
+                    SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
                 }
                 catch (Exception ex)
                 {

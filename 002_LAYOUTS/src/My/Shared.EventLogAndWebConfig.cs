@@ -47,7 +47,7 @@ namespace My
         {
 
             string pageUrl;
-            SPSecurity.CodeToRunElevated sPSecurityCodeToRunElevated = null;
+            SPSecurity.CodeToRunElevated codeToRunElevated = null;
             {
                 StringBuilder eventText = new StringBuilder();
                 try
@@ -65,7 +65,7 @@ namespace My
                     }
 
                     eventText.AppendLine("---");
-                    eventText.AppendLine("sharepoint version: " + 2007);
+                    eventText.AppendLine("sharepoint version: " + Consts.SharepointVersionYear);
                     eventText.AppendLine("---");
                     eventText.AppendLine("application version: " + Consts.ApplicationVersion);
                 }
@@ -75,9 +75,9 @@ namespace My
 
                 try
                 {
-                    if (sPSecurityCodeToRunElevated == null)
+                    if (codeToRunElevated == null)
                     {
-                        sPSecurityCodeToRunElevated = delegate()
+                        codeToRunElevated = delegate()
                         {
                             try
                             {
@@ -92,7 +92,7 @@ namespace My
                             }
                         };
                     }
-                    SPSecurity.RunWithElevatedPrivileges(sPSecurityCodeToRunElevated);
+                    SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
                 }
                 catch
                 {
@@ -143,7 +143,7 @@ namespace My
         /// </summary>
         public static void HttpModuleInstallOrUninstall(SPWebApplication[] webApplications, Type[] httpModulesTypes, bool install, out SPWebApplication[] webApplicationsNotUpdated)
         {
-            HttpModuleInstallOrUninstall(webApplications, httpModulesTypes, it => it.Name + 2007, install, out webApplicationsNotUpdated);
+            HttpModuleInstallOrUninstall(webApplications, httpModulesTypes, it => it.Name + Consts.SharepointVersionYear, install, out webApplicationsNotUpdated);
 
         }
 
@@ -181,7 +181,7 @@ namespace My
                 types
                     .Select(type => new { type
                                          , attributesNameValue = funcGetAttributesNameAndValueAndIsUsedForName(type) })
-                    .Select(a => new { big = a, attributesUniqueNameValue = a.attributesNameValue
+                    .Select(a => new { typeAttributes = a, attributesUniqueNameValue = a.attributesNameValue
                                        .Where(it => it.mVal3)
                                        .ToArray() })
                     .Select(a => new SPWebConfigModificationParam
@@ -190,7 +190,7 @@ namespace My
                                , Path = path
                                , Sequence = 0
                                , Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode
-                               , Value = @"<" + tagName + @" " + ArrayToString(a.big.attributesNameValue.Select(it => it.mVal1 + @"=""" + it.mVal2 + @"""").ToArray(), @" ") + @" />"
+                               , Value = @"<" + tagName + @" " + ArrayToString(a.typeAttributes.attributesNameValue.Select(it => it.mVal1 + @"=""" + it.mVal2 + @"""").ToArray(), @" ") + @" />"
                              }).ToArray(), install, out webApplicationsNotUpdated);
         }
 
@@ -203,7 +203,7 @@ namespace My
                 Func<Action, string, Exception> funcTryUpdate =
                     (parFunc, busyExceptionText) =>
                     {
-                        var k10 = 0;
+                        var attempts = 0;
                         while (true)
                         {
                             try
@@ -214,8 +214,8 @@ namespace My
                             catch (Exception exception)
                             {
                                 bool busyOperation = !string.IsNullOrEmpty(busyExceptionText) && (exception.Message.ToLower().Contains(busyExceptionText.ToLower()));
-                                k10++;
-                                if (k10 >= 10)
+                                attempts++;
+                                if (attempts >= 10)
                                 {
                                     return exception;
                                 }
@@ -225,48 +225,48 @@ namespace My
                         return null;
                     };
 
-                foreach (var spW in webApplications)
+                foreach (var spWebApplication in webApplications)
                 {
                     foreach (var spWebConfigModificationParam in spWebConfigModificationParams)
                     {
                         // удаляем все. чтобы не было дублирования
-                        var spWebConfigModificationsForRemove = spW
+                        var spWebConfigModificationsForRemove = spWebApplication
                             .WebConfigModifications
                             .Cast<SPWebConfigModification>()
                             .Where(it => it.Name == spWebConfigModificationParam.Name).ToArray();
                         foreach (var spWebConfigModification in spWebConfigModificationsForRemove)
-                            spW.WebConfigModifications.Remove(spWebConfigModification);
+                            spWebApplication.WebConfigModifications.Remove(spWebConfigModification);
 
                         if (install)
                         {
                             SPWebConfigModification newSPWebConfigModification = new SPWebConfigModification();
                             spWebConfigModificationParam.Fill(newSPWebConfigModification);
-                            spW.WebConfigModifications.Add(newSPWebConfigModification);
+                            spWebApplication.WebConfigModifications.Add(newSPWebConfigModification);
                         }
                     }
 
                     bool webApplicationUpdated = true;
 
-                    Exception exception = funcTryUpdate(() => spW.Update(), null);
+                    Exception exception = funcTryUpdate(() => spWebApplication.Update(), null);
                     if (exception != null)
-                        LogOSWriteError(@"Can't update web application """ + GetWebApplicationUrl(spW) + @"""." + Environment.NewLine +
+                        LogOSWriteError(@"Can't update web application """ + GetWebApplicationUrl(spWebApplication) + @"""." + Environment.NewLine +
                             (exception.Message.Contains("An update conflict has occurred, and you must re-try this action.") ?
                                 "It's known problem. For resolve it - follow the steps, described in the article: http://support.microsoft.com/kb/939308." : ""), exception);
                     webApplicationUpdated = webApplicationUpdated && exception==null;
 
                     exception = funcTryUpdate(() =>
                                                   {
-                                                      if (spW.IsAdministrationWebApplication)
+                                                      if (spWebApplication.IsAdministrationWebApplication)
                                                           SPWebService.AdministrationService.ApplyWebConfigModifications();
                                                       else
                                                           SPWebService.ContentService.ApplyWebConfigModifications();
                                                   }, "A web configuration modification operation is already running.");
                     if (exception != null)
-                        LogOSWriteError(@"Can't apply web config modifications in " + (spW.IsAdministrationWebApplication ? "administration service" : "content service" ) +".", exception);
+                        LogOSWriteError(@"Can't apply web config modifications in " + (spWebApplication.IsAdministrationWebApplication ? "administration service" : "content service" ) +".", exception);
                     webApplicationUpdated = webApplicationUpdated && exception == null;
 
                     if (!webApplicationUpdated)
-                        exceptions.Add(spW);
+                        exceptions.Add(spWebApplication);
                 }
                 webApplicationsNotUpdated = exceptions.ToArray();
             }
@@ -284,9 +284,7 @@ namespace My
 
         public static SPWebApplication GetWebApplicationFromUrl(string url)
         {
-            Uri uri = new Uri(url);
-            SPWebApplication spWebApplication = SPWebApplication.Lookup(uri);
-            return spWebApplication;
+            return SPWebApplication.Lookup(new Uri(url));
         }
 
         /// <summary>
@@ -327,14 +325,13 @@ namespace My
                                                                associationsOfLists, 
                                                                associationsOfContentTypesOfLists
                                                            };
-            WorkflowAssociationInfo[] WorkflowAssociationInfos =
+            return
                 associations.SelectMany(it2 => it2, (_, it) => it)
                   .Where(it => onlyForRun
                         ? (it.mSPWorkflowAssociation.AllowManual && it.mSPWorkflowAssociation.Enabled)
                         : true)
                   .OrderBy(it => it.mSPWorkflowAssociation.Name)
                   .ToArray();
-            return WorkflowAssociationInfos;
         }
 
         public static SPWorkflow[] GetWorkflows(SPWeb spWeb, WorkflowAssociationInfo workflowInfo, int? spListItemId)

@@ -159,8 +159,8 @@ namespace My
 			var parameterOfIdName = "ID";
 
 			var keys = httpRequest.Params.AllKeys.ToList();
-			var keySensitive = keys.Contains(parameterOfIdName, StringComparer.OrdinalIgnoreCase);
-			if (keySensitive == false) return -1;
+			var hasIdKey = keys.Contains(parameterOfIdName, StringComparer.OrdinalIgnoreCase);
+			if (hasIdKey == false) return -1;
 
 			var val = Shared.ToString(httpRequest.Params[parameterOfIdName]);
 			int valInt;
@@ -184,9 +184,9 @@ namespace My
 
 		public static bool IsWebApplicationSelectorEvent(Page page)
 		{
-			const string webApplicationUrlKeyName = "WebApplicationId";
+			const string webApplicationIdKeyName = "WebApplicationId";
 			var pageParams = GetPageParams(page.Request);
-			return pageParams.Keys.Contains(webApplicationUrlKeyName);
+			return pageParams.Keys.Contains(webApplicationIdKeyName);
 		}
 
 		public static bool CheckUrl(string url)
@@ -463,19 +463,14 @@ namespace My
             for (var i = 0; i < pairsListTypeListTitleListTemplateNameFeatureGuid.Length; i++)
             {
                 var it = pairsListTypeListTitleListTemplateNameFeatureGuid[i];
-                var it_mVal1 = it.mVal1;
-                var it_mVal1_GetFields = it_mVal1.GetFields(Consts.mBindingFlagsAll)
+                var listTypeFields = it.mVal1.GetFields(Consts.mBindingFlagsAll)
                     .Select(it_ => new { it = it_, propertyName = it_.Name })
                     .Select(a => new { it = a.it, propertyValue = Shared.ToString(a.it.GetValue(null)) })
                     .Select(a => new { propertyName = a.it.Name, propertyValue = a.propertyValue })
                     .ToArray();
-                var it_mVal2 = it.mVal2;
-                var it_mVal3 = it.mVal3;
-                var it_mVal4 = it.mVal4;
-
-                var listTitle = it_mVal2;
-                var listTemplateName = it_mVal3;
-                var listFeatureGuid = it_mVal4;
+                var listTitle = it.mVal2;
+                var listTemplateName = it.mVal3;
+                var listFeatureGuid = it.mVal4;
 
                 var spList = Shared.GetList(spWeb, listTitle);
                 var spListTemplate = Shared.GetListTemplate(spWeb, listTemplateName, listFeatureGuid);
@@ -500,7 +495,7 @@ namespace My
                     {
                         Shared.LogOSWriteError("Can't get spListPreviousFieldNames." + Environment.NewLine + "listTitle=" + listTitle + Environment.NewLine + "listTemplateName=" + listTemplateName, spWeb, ex);
                     }
-                    var appNames = it_mVal1_GetFields.Where(it_ => (it_.propertyValue.StartsWith(Consts.APP_NAME))).Select(it_ => it_.propertyValue).ToArray();
+                    var appNames = listTypeFields.Where(it_ => (it_.propertyValue.StartsWith(Consts.APP_NAME))).Select(it_ => it_.propertyValue).ToArray();
                     var updatedFieldNames = appNames.Concat(new[] { "Created", "Author", "Modified", "Editor" }.Where(it_ => (spListPreviousFieldNamesCanWrite.Contains(it_)))).ToArray();
 
                     try

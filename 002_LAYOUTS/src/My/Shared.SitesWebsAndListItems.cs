@@ -56,7 +56,7 @@ namespace My {
             return (from SPListTemplate it in spWeb.ListTemplates
                     where ((it.InternalName == templateName) 
                                 && (it.FeatureId == featureTemplateGuid))
-                    select it as SPListTemplate).SingleOrDefault();
+                    select it).SingleOrDefault();
         }
         
         // Get site and web objects
@@ -109,7 +109,7 @@ namespace My {
         
         public static SPWebApplication[] GetWebApplicationsWhereDeployedSolution(SPFarm spFarm) {
             return (from SPWebApplication it in GetCurrentSolution(spFarm).DeployedWebApplications
-                    select (SPWebApplication)it).ToArray();
+                    select it).ToArray();
         }
         
         public static SPSite[] GetSitesOfWebApplications(SPWebApplication[] spWebApplications) {
@@ -148,7 +148,7 @@ namespace My {
                                     try {
                                         SPSite elevatedSite = GetSite(siteGuid);
                                         SPWeb[] spWebs = ((from SPWeb it in elevatedSite.AllWebs
-                                                    select (SPWeb)it)).ToArray();
+                                                    select it)).ToArray();
                                         webUrlGuids = spWebs.Select(it => new ValuesGroup<string, Guid>{mVal1=it.Url, mVal2=it.ID }).ToArray();
                                         DisposeSiteAndWebs(elevatedSite, spWebs);
                                     }
@@ -259,8 +259,8 @@ namespace My {
                 };
             }
             return (from SPListItem it in spList.Folders
-                    select (SPListItem)it).Concat(from SPListItem it in spList.Items
-                        select (SPListItem)it).ToArray();
+                    select it).Concat(from SPListItem it in spList.Items
+                        select it).ToArray();
         }
         
         public static SPListItem[] GetListItems(SPList spList, SPView spView, SPQuery[] spQueriesParam, System.Func<SPFolder, bool> funcFolderSelector, bool withFolders) {
@@ -290,7 +290,7 @@ namespace My {
             }
             SPFolder[] folders = ((from SPFolder it in foldersList
                         where funcFolderSelector(it)
-                        select it).ToArray() as SPFolder[]);
+                        select it).ToArray());
             // select list items
             SPListItem[][] items = ((from SPQuery spQuery in spQueries
                         select new{spQuery, itemsFromQuery = (from folderItems in (from SPFolder folder in folders
@@ -303,16 +303,15 @@ namespace My {
             for (int i = 1; (i < items.Length); i = (i + 1)) {
                 SPListItem[] iItems = items[i];
                 // keep items returned by every query
-                SPListItem[] uItems = ((from it1 in iItems
+                result = ((from it1 in iItems
                             join it2 in result on it1.ID equals it2.ID
                             select it1).ToArray());
-                result = uItems;
             }
             // filter non folders (if have rows with no File system object type set)
             if ((withFolders == false)) {
                 result = ((from it in result
                             where (it.FileSystemObjectType != SPFileSystemObjectType.Folder)
-                            select it).ToArray() as SPListItem[]);
+                            select it).ToArray());
             }
             return result;
         }
@@ -349,7 +348,7 @@ namespace My {
                 SPListItem[] spListItems = GetListItems(spList);
                 result = ((from it in spListItems
                             where selector(it)
-                            select it).FirstOrDefault() as SPListItem);
+                            select it).FirstOrDefault());
             }
             catch (Exception exception) {
                 LogOSWriteError("GetListItem", exception);
@@ -361,7 +360,7 @@ namespace My {
         public static SPField[] GetListFields(SPList spList) {
             try {
                 return (from SPField it in spList.Fields
-                        select (SPField)it).ToArray();
+                        select it).ToArray();
             }
             catch (Exception exception) {
                 LogOSWriteError((("GetListFields." 

@@ -24,7 +24,7 @@ namespace My
 		}
 
 		public static string ToString<T>(T obj) {
-			return ToString<T>(obj, (Func<T, string>) ((it) => it.ToString()));
+			return ToString<T>(obj, (it) => it.ToString());
 		}
 
 		public static string ToString<T>(T obj, Func<T, string> funcToString) {
@@ -36,7 +36,7 @@ namespace My
 		}
 
 		public static SPWebApplication[] GetWebApplicationsOnFarm(SPFarm spFarm) {
-			return GetWebApplicationsOnFarm(spFarm, (Func<SPWebApplication, bool>) null);
+			return GetWebApplicationsOnFarm(spFarm, null);
 		}
 
 		public static SPWebApplication[] GetWebApplicationsOnFarm(SPFarm spFarm, Func<SPWebApplication, bool> selector) {
@@ -45,8 +45,8 @@ namespace My
 
 		public static void FeautureSiteActivateOrDeactivate(SPSite[] spSites, Guid featureGuid, bool install) {
 			Array.ForEach(spSites, delegate(SPSite spSite) {
-				SPFeature[] array = spSite.Features.Cast<SPFeature>().Where((it) => it.DefinitionId == featureGuid).ToArray();
-				Array.ForEach(array, delegate(SPFeature spFeature) {
+				SPFeature[] spFeatures = spSite.Features.Cast<SPFeature>().Where((it) => it.DefinitionId == featureGuid).ToArray();
+				Array.ForEach(spFeatures, delegate(SPFeature spFeature) {
 					spSite.Features.Remove(spFeature.DefinitionId, true);
 				});
 				if (install) {
@@ -62,8 +62,8 @@ namespace My
 		public static void FeautureWebActivateOrDeactivate(SPWeb[] spWebs, Guid featureGuid, bool install) {
 			Array.ForEach(spWebs, delegate(SPWeb spWeb) {
 				spWeb.AllowUnsafeUpdates = true;
-				SPFeature[] array = spWeb.Features.Cast<SPFeature>().Where((it) => it.DefinitionId == featureGuid).ToArray();
-				Array.ForEach(array, delegate(SPFeature spFeature) {
+				SPFeature[] spFeatures = spWeb.Features.Cast<SPFeature>().Where((it) => it.DefinitionId == featureGuid).ToArray();
+				Array.ForEach(spFeatures, delegate(SPFeature spFeature) {
 					spWeb.Features.Remove(spFeature.DefinitionId, true);
 				});
 				if (install) {
@@ -79,16 +79,16 @@ namespace My
 		public static void WebPartFixStyles(UserControl thisClass, SPWeb spWeb) {
 			try {
 				Page page = thisClass.Page;
-				string[] array = string.IsNullOrEmpty(spWeb.Theme) ? new string[0] : spWeb.GetFolder("/_themes/" + spWeb.Theme).Files.Cast<SPFile>().Where((it) => (it.Name != "theme.css" && it.Name.EndsWith(".css"))).Select((it) => it.ServerRelativeUrl).ToArray();
-				Array.ForEach(array, delegate(string spFilesCssLayoutServerRelativeUrl) {
-					System.Web.UI.HtmlControls.HtmlLink val = new System.Web.UI.HtmlControls.HtmlLink { Href = spFilesCssLayoutServerRelativeUrl };
-					val.Attributes.Add("rel", "stylesheet");
-					val.Attributes.Add("type", "text/css");
-					page.Header.Controls.Add(val);
+				string[] themeCssUrls = string.IsNullOrEmpty(spWeb.Theme) ? new string[0] : spWeb.GetFolder("/_themes/" + spWeb.Theme).Files.Cast<SPFile>().Where((it) => (it.Name != "theme.css" && it.Name.EndsWith(".css"))).Select((it) => it.ServerRelativeUrl).ToArray();
+				Array.ForEach(themeCssUrls, delegate(string spFilesCssLayoutServerRelativeUrl) {
+					System.Web.UI.HtmlControls.HtmlLink cssLink = new System.Web.UI.HtmlControls.HtmlLink { Href = spFilesCssLayoutServerRelativeUrl };
+					cssLink.Attributes.Add("rel", "stylesheet");
+					cssLink.Attributes.Add("type", "text/css");
+					page.Header.Controls.Add(cssLink);
 				});
-				Microsoft.SharePoint.WebPartPages.WebPart val2 = thisClass.Parent as Microsoft.SharePoint.WebPartPages.WebPart;
-				if (val2 != null) {
-					JavaScriptBuilder.SetStartupScript(thisClass, page, "var crlWebPart = (document.getElementById(\"WebPart" + val2.Qualifier + "\"))" + Environment.NewLine + "if (crlWebPart)" + Environment.NewLine + "{" + Environment.NewLine + "\tcrlWebPart.className = \"\";" + Environment.NewLine + "}");
+				Microsoft.SharePoint.WebPartPages.WebPart webPart = thisClass.Parent as Microsoft.SharePoint.WebPartPages.WebPart;
+				if (webPart != null) {
+					JavaScriptBuilder.SetStartupScript(thisClass, page, "var crlWebPart = (document.getElementById(\"WebPart" + webPart.Qualifier + "\"))" + Environment.NewLine + "if (crlWebPart)" + Environment.NewLine + "{" + Environment.NewLine + "\tcrlWebPart.className = \"\";" + Environment.NewLine + "}");
 				}
 			} catch (Exception e) {
 				LogOSWriteError("", e);

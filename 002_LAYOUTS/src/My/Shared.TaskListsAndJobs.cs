@@ -25,17 +25,17 @@ namespace My
 
         private static SPListItem ListPropertiesGetPropertyItem(SPWeb spWeb, ListsLevel listsLevel, string propertyName, bool isAddIfNoExists)
         {
-            var spListPropertiesTask = GetList(spWeb, Consts.ListProperties.mTitle(listsLevel));
-            if (spListPropertiesTask == null)
+            var spListProperties = GetList(spWeb, Consts.ListProperties.mTitle(listsLevel));
+            if (spListProperties == null)
             {
                 return null;
             }
-            var spListItemProperty = GetListItem(spListPropertiesTask, it => ToString(it["key"]) == propertyName);
+            var spListItemProperty = GetListItem(spListProperties, it => ToString(it["key"]) == propertyName);
             if (spListItemProperty == null)
             {
                 if (isAddIfNoExists)
                 {
-                    spListItemProperty = Threading.List.ItemAdd(ref spListPropertiesTask, new[] { new ValuesGroup<string, object> { mVal1 = "key", mVal2 = propertyName } });
+                    spListItemProperty = Threading.List.ItemAdd(ref spListProperties, new[] { new ValuesGroup<string, object> { mVal1 = "key", mVal2 = propertyName } });
                 }
             }
             return spListItemProperty;
@@ -44,7 +44,7 @@ namespace My
         public static string ListPropertiesGetProperty(SPWeb spWeb, ListsLevel listsLevel, string propertyName)
         {
             var spListItemProperty = ListPropertiesGetPropertyItem(spWeb, listsLevel, propertyName, isAddIfNoExists: false);
-            return ToString(spListItemProperty == null ? null : (object)spListItemProperty["value"]);
+            return ToString(spListItemProperty == null ? null : spListItemProperty["value"]);
         }
 
         public static void ListsRecreateAndSetProperties(SPSite spSite, SPWeb spWeb, ListsLevel listsLevel, bool isActivate)
@@ -184,8 +184,8 @@ namespace My
 
         public static void JobExecuteWebApplicationLevel(SPJobDefinition thisJob, Action<SPSite, SPWeb, ListsLevel> funcExecuteWeb)
         {
-            var sPWebApplication = (SPWebApplication)thisJob.Parent;
-            var spSites = GetSitesOfWebApplications(new[] { sPWebApplication });
+            var spWebApplication = (SPWebApplication)thisJob.Parent;
+            var spSites = GetSitesOfWebApplications(new[] { spWebApplication });
             var spSitesFiltered = spSites.Where(spSite => IsFeatureActivated(spSite, Consts.mFeatureSiteGuid)).ToArray();
 
             var spWebsForDispose = new List<SPWeb>();
@@ -201,7 +201,7 @@ namespace My
                         .ToArray();
                     // Filter task lists with lists level.
                     var spWebsTaskLogsPropertiesFiltered =
-                        spWebsTaskLogsProperties.Where(it => Int_CheckWebForExecututeTask(it.mVal1, it.mVal2)).ToArray();
+                        spWebsTaskLogsProperties.Where(it => Int_CheckWebForExecuteTask(it.mVal1, it.mVal2)).ToArray();
                     // Process.
                     Array.ForEach(spWebsTaskLogsPropertiesFiltered, it =>
                     {
@@ -231,7 +231,7 @@ namespace My
         }
 
         // Integral check for execute task.
-        private static bool Int_CheckWebForExecututeTask(SPWeb spWebTaskLogsProperties, ListsLevel listsLevel)
+        private static bool Int_CheckWebForExecuteTask(SPWeb spWebTaskLogsProperties, ListsLevel listsLevel)
         {
             var s = "";
             try
@@ -336,13 +336,13 @@ namespace My
                     pair = new Func<KeyValuePair<DateTime, bool>?>(() =>
                     {
                         DateTime? scheduleTime;
-                        bool? isRecurrence;
-                        ConvertFromDateScheduleString(it, out scheduleTime, out isRecurrence);
-                        if (scheduleTime == null || isRecurrence == null)
+                        bool? isLastDay;
+                        ConvertFromDateScheduleString(it, out scheduleTime, out isLastDay);
+                        if (scheduleTime == null || isLastDay == null)
                         {
                             return null;
                         }
-                        return new KeyValuePair<DateTime, bool>(scheduleTime.Value, isRecurrence.Value);
+                        return new KeyValuePair<DateTime, bool>(scheduleTime.Value, isLastDay.Value);
                     })(),
                 })
                 .Where(a => a.pair != null)

@@ -125,24 +125,24 @@ namespace My
 
             Func<XmlNode, ValuesGroup<string,string>[]> funcGetChoices = xmlNode =>
         	{
-                XmlNode nodes = xmlNode.ChildNodes.Cast<XmlNode>().Where(it => it.Name == "CHOICES").FirstOrDefault();
+                XmlNode nodeChoices = xmlNode.ChildNodes.Cast<XmlNode>().Where(it => it.Name == "CHOICES").FirstOrDefault();
                 
-                if(nodes != null)
+                if(nodeChoices != null)
                 {
                     if(xmlNode.Attributes.Cast<XmlAttribute>().Select(it => it.Name).Contains("Format"))
                     {
-                    	return nodes.ChildNodes.Cast<XmlNode>().Select
+                    	return nodeChoices.ChildNodes.Cast<XmlNode>().Select
                     	(
                         	xmlNodeChoice => new
                                             {
-                                                choice1 =   xmlNodeChoice.Attributes == null ||
+                                                displayName = xmlNodeChoice.Attributes == null ||
                                                                 !xmlNodeChoice.Attributes.Cast<XmlAttribute>().Select(it => it.Name).Contains("DisplayName") ?
                                                             xmlNodeChoice.Value :
                                                             xmlNodeChoice.Attributes["DisplayName"].Value,
-                                                choice2 = xmlNodeChoice.InnerText
+                                                value = xmlNodeChoice.InnerText
                                             }
                         )
-                        .Select(it => new ValuesGroup<string,string>{mVal1 = it.choice1, mVal2 = it.choice2}).ToArray();
+                        .Select(it => new ValuesGroup<string,string>{mVal1 = it.displayName, mVal2 = it.value}).ToArray();
                     }
                 }
             	return new ValuesGroup<string,string>[0];
@@ -190,7 +190,7 @@ namespace My
                     new
                     {
                         info = a,
-                        pair2 =
+                        field =
                             new
                         	{
                                 type =         a.nodeField.Attributes["Type"].Value,
@@ -222,21 +222,21 @@ namespace My
                         return new WorkflowAssociationParameterInfo
                         {
                             mName = a.info.nodeParameter.Attributes["Name"].Value,
-                            mDisplayName = a.pair2.displayName,
-                            mType = a.pair2.type,
+                            mDisplayName = a.field.displayName,
+                            mType = a.field.type,
                             mValueType = a.info.nodeParameter.Attributes["Type"].Value,
                             // Default value                            
                             mDefaultValue = new ValuesGroup<string,string>
                             {
                                 mVal1 = "",
-                                mVal2 = a.pair2.defaultValue
+                                mVal2 = a.field.defaultValue
                             },
                             // Choices     
-                            mChoices = a.pair2.choices,
+                            mChoices = a.field.choices,
                             // Sharepoint people groupd id
-                           	mSharepointPeopleGroupId = a.pair2.sharepointPeopleGroupId,
+                           	mSharepointPeopleGroupId = a.field.sharepointPeopleGroupId,
                             // User selection scope
-                           	mSelectionSet = a.pair2.selectionSet
+                           	mSelectionSet = a.field.selectionSet
                         };
                     }
                 )
@@ -271,11 +271,11 @@ namespace My
                       (
                       	workflowParameterInfos
                         .Select(pair => new { pair, parameterName = pair.mName })
-                        .Select(a => new { bin = a, parameterValue = workflowParamValues.Keys.Contains(a.parameterName) ? workflowParamValues[a.parameterName] : a.pair.mDefaultValue })
+                        .Select(a => new { parameter = a, parameterValue = workflowParamValues.Keys.Contains(a.parameterName) ? workflowParamValues[a.parameterName] : a.pair.mDefaultValue })
                         .Select
                         (
                         	a =>
-                            " <" + (extendedParams ? "d:" : "") + a.bin.parameterName + (String.IsNullOrEmpty(a.parameterValue.mVal1) ? "" : " " + a.parameterValue.mVal1) + ">" + System.Security.SecurityElement.Escape(a.parameterValue.mVal2) + "</" + (extendedParams ? "d:" : "") + a.bin.parameterName + ">"
+                            " <" + (extendedParams ? "d:" : "") + a.parameter.parameterName + (String.IsNullOrEmpty(a.parameterValue.mVal1) ? "" : " " + a.parameterValue.mVal1) + ">" + System.Security.SecurityElement.Escape(a.parameterValue.mVal2) + "</" + (extendedParams ? "d:" : "") + a.parameter.parameterName + ">"
                         )
                         .ToArray(), Environment.NewLine
                       )
@@ -378,7 +378,7 @@ namespace My
                     {
                     	try
                         {
-                        	string tmp3 = it.DefaultViewUrl;
+                        	string defaultViewUrl = it.DefaultViewUrl;
                             return true;
                         }
                     	catch(Exception ex)
@@ -417,8 +417,8 @@ namespace My
                 return true;
             }
 
-            decimal tmp1 = val1 / val2;
-            bool ret = Math.Truncate(tmp1) == tmp1;
+            decimal quotient = val1 / val2;
+            bool ret = Math.Truncate(quotient) == quotient;
             return ret;
         }
         
@@ -580,8 +580,7 @@ namespace My
         
         public static SPWeb GetWebNoOpen(SPSite spSite, Guid webGuid)
         {
-        	SPWeb web = spSite.AllWebs[webGuid];
-        	return web;
+        	return spSite.AllWebs[webGuid];
         }
 
         #endregion
@@ -590,17 +589,13 @@ namespace My
 
         public static string[] GetSharepointProductsNames()
 		{
-            string[] names = null;
-
-            names = new string[0];
-            
-            return names;            
+            return new string[0];
 		}
 
         public static Version GetSharepointDllVersion()
         {
-            AssemblyName tmp1 = Assembly.GetExecutingAssembly().GetReferencedAssemblies().Where(it => it.Name == "Microsoft.SharePoint").FirstOrDefault();
-            return tmp1 == null ? new Version() : tmp1.Version;
+            AssemblyName sharePointAssemblyName = Assembly.GetExecutingAssembly().GetReferencedAssemblies().Where(it => it.Name == "Microsoft.SharePoint").FirstOrDefault();
+            return sharePointAssemblyName == null ? new Version() : sharePointAssemblyName.Version;
         }
 
         public static int GetSharepointUIVersion(SPSite spSite)

@@ -99,11 +99,8 @@ namespace My
                     webGuid,
                     listTitle,
                     funcUpdateItem);
-                SPListItem spListItem = null;
                 My.Shared.GetSiteAndWeb(siteGuid, webGuid, out spSite, out spWeb);
-                spListItem = My.Shared.GetListItem(My.Shared.GetList(spWeb, listTitle), spListItemId);
-                
-                return spListItem;
+                return My.Shared.GetListItem(My.Shared.GetList(spWeb, listTitle), spListItemId);
             }
 
             public static int ItemAdd(

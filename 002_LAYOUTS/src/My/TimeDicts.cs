@@ -84,12 +84,10 @@ namespace My
             {
                 try
                 {
-                    using (var buf2 = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, System.Environment.MachineName))
-                    using (var buf3 = buf2.OpenSubKey(@"Control Panel\International"))
+                    using (var registryBaseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, System.Environment.MachineName))
+                    using (var registryKey = registryBaseKey.OpenSubKey(@"Control Panel\International"))
                     {
-                        var buf4 = buf3.GetValue("sShortTime", "h");
-                        var buf5 = buf4.ToString();
-                        mHour12 = buf5.Contains("h");
+                        mHour12 = registryKey.GetValue("sShortTime", "h").ToString().Contains("h");
                     }
                 }
                 catch
@@ -106,8 +104,8 @@ namespace My
                 .ToDictionary(p => p.str, el => el.month);
             mMonthsRev = mMonths.ToDictionary(p => p.Value, el => el.Key);
 
-            var buf6 = new object[24].Select((it2, ind2) => ind2);
-            mHours = buf6
+            mHours = new object[24]
+                .Select((it2, ind2) => ind2)
                 .Select(ind => new
                 {
                     hour = ind,

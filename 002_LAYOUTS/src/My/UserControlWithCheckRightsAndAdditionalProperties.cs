@@ -47,15 +47,14 @@ namespace My
         }
         public static ListsLevel GetListsLevel(string urlAbsolute)
         {
-            var values1 = urlAbsolute.Split("?".ToArray()).First();
-            var values = values1.Split("/".ToArray());
+            var urlWithoutQuery = urlAbsolute.Split("?".ToArray()).First();
+            var values = urlWithoutQuery.Split("/".ToArray());
             var valuesAsPlainText = values.Select(it => it.Split(new[] { ".aspx" }, StringSplitOptions.None).First().ToLower()).ToArray();
             var pageName = valuesAsPlainText[valuesAsPlainText.Length - (valuesAsPlainText.Contains("_layouts") ? 1 : 2)];
-            var level =
+            return
                 Enum.GetValues(typeof(ListsLevel))
                     .Cast<ListsLevel>().ToArray()
                     .Single(it => pageName.EndsWith(it.ToString().ToLower()));
-            return level;
         }
     }
 }
