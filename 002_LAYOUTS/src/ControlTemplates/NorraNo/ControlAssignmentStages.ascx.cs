@@ -33,8 +33,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             if (string.IsNullOrEmpty(crlPeopleEditor.ErrorMessage) && cmbAssignmentType.SelectedItem != null)
             {
                 var xml = My.Shared.ConvertAccountEntitiesToXmlAccountsInfo(crlPeopleEditor.ResolvedEntities.Cast<PickerEntity>().ToArray());
-                var item = GetListItemAssignment(xml, cmbAssignmentType.SelectedItem.Text, cmbAssignmentType.SelectedItem.Value);
-                lstAssignments.Items.Add(item);
+                lstAssignments.Items.Add(GetListItemAssignment(xml, cmbAssignmentType.SelectedItem.Text, cmbAssignmentType.SelectedItem.Value));
             }
         }
         protected void btnDelete_Click(object sender, EventArgs e)

@@ -269,9 +269,9 @@ namespace NorraNo.ControlTemplates.NorraNo
             btnNext.Enabled = (btnLast.Enabled = mCurrentPage < mItemsRadioButtonsTableRowsByPages.Count);
             lblPageNumber.Text = string.Format("Page {0} of {1}", mCurrentPage, mItemsRadioButtonsTableRowsByPages.Count);
         }
-        protected void RadioButton_Clicked(string stringParameter)
+        protected void RadioButton_Clicked(string listItemId)
         {
-            mSelectedListItem = (from it in mListItemsOnCurrentPage where it.ID.ToString() == stringParameter 
+            mSelectedListItem = (from it in mListItemsOnCurrentPage where it.ID.ToString() == listItemId 
                                 select it).FirstOrDefault();
         }
         protected void btnSaveClick(object sender, EventArgs e)

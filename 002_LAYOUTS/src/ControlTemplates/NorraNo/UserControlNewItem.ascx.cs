@@ -500,7 +500,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                                 break;
                         }
                         retVal = daysOfWeekSelected
-                            .Select(dayNameSelected => new { dayNameSelected, dateTime = new System.DateTime(dayNameSelected.Year, dayNameSelected.Month, dayNameSelected.Day, this.crlDateTime.SelectedDate.Hour, this.crlDateTime.SelectedDate.Minute, 0) })
+                            .Select(selectedDay => new { selectedDay, dateTime = new System.DateTime(selectedDay.Year, selectedDay.Month, selectedDay.Day, this.crlDateTime.SelectedDate.Hour, this.crlDateTime.SelectedDate.Minute, 0) })
                             .Select(a => new { a, isLastDaySelected = this.crlDateTime.IsLastDaySelected })
                             .Select(a => new My.ValuesGroup<string, DateTime, bool>()
                             {
@@ -549,8 +549,8 @@ namespace NorraNo.ControlTemplates.NorraNo
                 switch (selectedPeriodicity)
                 {
                     case My.Periodicity.One_time:
-                        My.ValuesGroup<string, System.DateTime, bool> copy = valKeyValDateTimes.Last();
-                        retVal = "At " + My.TimeDicts.GetDateString(copy.mVal2) + " " + My.TimeDicts.GetTimeString(copy.mVal2.Hour, copy.mVal2.Minute);
+                        My.ValuesGroup<string, System.DateTime, bool> lastDateTime = valKeyValDateTimes.Last();
+                        retVal = "At " + My.TimeDicts.GetDateString(lastDateTime.mVal2) + " " + My.TimeDicts.GetTimeString(lastDateTime.mVal2.Hour, lastDateTime.mVal2.Minute);
                         break;
                     case My.Periodicity.Minute:
                         retVal = recurTimesDescription.Substring(0, 1).ToUpper()
@@ -956,9 +956,9 @@ namespace NorraNo.ControlTemplates.NorraNo
             this.txtTaskName.Text = (string)spListItemTask["Title"];
             this.chkTaskEnabled.Checked = (bool)spListItemTask["enabled"];
             this.mSelectedWeb = My.Shared.GetWeb(this.mSPSiteCurrent, My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["webGuid"])) ?? Guid.Empty);
-            Guid? webGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["workFlowGuid"]));
-            My.WorkflowAssociationInfo webGuidWorkFlowInfo = webGuid == null ? null : My.Shared.GetWorkflowAssociationLatestVersion(mSelectedWeb, webGuid.Value);
-            string workflowAssociationName = webGuidWorkFlowInfo == null ? null : webGuidWorkFlowInfo.mSPWorkflowAssociation.Name;
+            Guid? workflowGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["workFlowGuid"]));
+            My.WorkflowAssociationInfo workflowInfo = workflowGuid == null ? null : My.Shared.GetWorkflowAssociationLatestVersion(mSelectedWeb, workflowGuid.Value);
+            string workflowAssociationName = workflowInfo == null ? null : workflowInfo.mSPWorkflowAssociation.Name;
             if (string.IsNullOrEmpty(workflowAssociationName))
             {
                 lblCmbWorkFlowsError.Text = "Can't find workflow.";
@@ -1060,16 +1060,10 @@ namespace NorraNo.ControlTemplates.NorraNo
             valKeyVals["runParallel"] = mRunParallel;
             valKeyVals["realTimeLogging"] = mRealTimeLogging;
             valKeyVals["listName"] = info.mSPList == null ? "" : info.mSPList.Title;
-            {
-                My.ListItemsType listItemsTypeSelected = this.mListItemsTypeControls.Where(it => it.Key.Checked).First().Value;
-                System.Nullable<int> listItemSelectedId = this.mSelectedListItemId;
-                string listItemsQuerySelected = this.txtListItemsByQuery.Text;
-                valKeyVals["listItems"] = My.Shared.ConvertFromSelectedItems(listItemsTypeSelected, listItemSelectedId, listItemsQuerySelected);
-            }
+            valKeyVals["listItems"] = My.Shared.ConvertFromSelectedItems(this.mListItemsTypeControls.Where(it => it.Key.Checked).First().Value, this.mSelectedListItemId, this.txtListItemsByQuery.Text);
             valKeyVals["listViewGuid"] = mSelectedListView == null ? "" : mSelectedListView.ID.ToString();
             My.ValuesGroup<string, System.DateTime, bool>[] valKeyValDateTimes = this.mSelectedDateTimes;
-            My.Periodicity periodicity = mSelectedPeriodicity;
-            valKeyVals["triggersType"] = periodicity.ToString();
+            valKeyVals["triggersType"] = mSelectedPeriodicity.ToString();
             valKeyVals["triggersDescription"] = PeriodicityDescription;
             valKeyVals["recurs"] = txtRecurTimes.Text;
             valKeyVals["triggersList"] = My.Shared.ConvertToScheduleDateTimes(valKeyValDateTimes.Select(it => it.mVal1).ToArray());
@@ -1114,8 +1108,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             string dateScheduleString = My.Shared.ConvertToDateScheduleString(dateTime, isLastDaySelected);
             ListItem[] listItemsWithValue = this.lstTimes.Items.Cast<ListItem>().Where(it => it.Value == dateScheduleString).ToArray();
             for (int ind2 = 0; ind2 < listItemsWithValue.Length; ind2++) this.lstTimes.Items.Remove(listItemsWithValue[ind2]);
-            ListItem newItem = GetListItem(this.mSelectedPeriodicity, dateScheduleString);
-            this.lstTimes.Items.Add(newItem);
+            this.lstTimes.Items.Add(GetListItem(this.mSelectedPeriodicity, dateScheduleString));
         }
 
         protected void btnDeleteTime_Click(object sender, EventArgs e)
@@ -1190,9 +1183,9 @@ namespace NorraNo.ControlTemplates.NorraNo
                     string monthDayFormat = culture.DateTimeFormat.MonthDayPattern;   // For InvariantCulture = "MMMM dd"
                     var indFirstD = monthDayFormat.IndexOf("d");
                     var indLastD = monthDayFormat.LastIndexOf("d");
-                    var spacesText = monthDayFormat.Substring(indLastD + 1);
+                    var formatAfterDay = monthDayFormat.Substring(indLastD + 1);
                     text = (isLastDaySelected.Value
-                        ? (indFirstD == 0 ? "" : dateTimeParsed.ToString(monthDayFormat.Substring(0, indFirstD))) + (indFirstD == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (spacesText == "" ? "" : dateTimeParsed.ToString(spacesText))
+                        ? (indFirstD == 0 ? "" : dateTimeParsed.ToString(monthDayFormat.Substring(0, indFirstD))) + (indFirstD == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (formatAfterDay == "" ? "" : dateTimeParsed.ToString(formatAfterDay))
                         : dateTimeParsed.ToString(monthDayFormat))
                         + " " + My.TimeDicts.GetTimeString(dateTimeParsed.Hour, dateTimeParsed.Minute);
                     break;
@@ -1208,10 +1201,9 @@ namespace NorraNo.ControlTemplates.NorraNo
         /// <returns></returns>
         static ListItem GetListItem(My.Periodicity periodicity, string dateScheduleString)
         {
-            string text = GetListItemTextFromScheduleString(periodicity, dateScheduleString);
             return new System.Web.UI.WebControls.ListItem
             {
-                Text = text,
+                Text = GetListItemTextFromScheduleString(periodicity, dateScheduleString),
                 Value = dateScheduleString
             };
         }
@@ -1228,8 +1220,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         private void SetParamsCellsEnabledState(bool enabled)
         {
-            var rowsToEdit = this.tblMain.Rows.Cast<TableRow>().Where(it => it != this.tblRowButtons).ToArray();
-            Array.ForEach(rowsToEdit, row => row.Enabled = enabled);
+            Array.ForEach(this.tblMain.Rows.Cast<TableRow>().Where(it => it != this.tblRowButtons).ToArray(), row => row.Enabled = enabled);
         }
 
     }
