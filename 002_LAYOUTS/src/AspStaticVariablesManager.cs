@@ -23,8 +23,7 @@ namespace NorraNo
 
         public T GetVariables(StateBag viewState)
         {
-            var buf = GetVariablesGuid(viewState);
-            return GetVariables(buf);
+            return GetVariables(GetVariablesGuid(viewState));
         }
 
         public T GetVariables(String variablesGuid)

@@ -30,7 +30,7 @@ namespace NorraNo
         {
             if (spWeb == null) return new WorkflowAssociationInfo[0];
 
-            WorkflowAssociationInfo[] listWorkflowAssociations =
+            WorkflowAssociationInfo[] siteWorkflowAssociations =
                 spWeb.WorkflowAssociations
                     .Cast<SPWorkflowAssociation>()
                     .Select(
@@ -42,7 +42,7 @@ namespace NorraNo
                             })
                     .ToArray();
 
-            WorkflowAssociationInfo[] listListWorkflowAssociations =
+            WorkflowAssociationInfo[] listWorkflowAssociations =
                 spWeb.Lists
                     .Cast<SPList>()
                     .Select(
@@ -72,8 +72,8 @@ namespace NorraNo
             WorkflowAssociationInfo[] allWorkflowAssociations =
                     new WorkflowAssociationInfo[][]
                     {
-                        listWorkflowAssociations,
-                        listListWorkflowAssociations
+                        siteWorkflowAssociations,
+                        listWorkflowAssociations
                     }
                     .SelectMany(it2 =>
                         it2)
@@ -369,7 +369,7 @@ namespace NorraNo
             if (typeof(T).IsEnum)
                 return
                     (
-                        from it in ((T[])Enum.GetValues(typeof(T))).Cast<T>()
+                        from it in Enum.GetValues(typeof(T)).Cast<T>()
                         where it.ToString() == val
                         select (T?)it
                     ).FirstOrDefault();
@@ -829,10 +829,10 @@ namespace NorraNo
         {
             if (spList == null) return new Guid[0];
 
-            Guid[] reqiredFieldIds = spList.Fields.Cast<SPField>().Where(it => !it.Hidden && it.Required).Select(it => it.Id).ToArray();
-            Guid[] idFildIds = spList.Fields.Cast<SPField>().Where(it => it.InternalName == "ID").Select(it => it.Id).ToArray();
+            Guid[] requiredFieldIds = spList.Fields.Cast<SPField>().Where(it => !it.Hidden && it.Required).Select(it => it.Id).ToArray();
+            Guid[] idFieldIds = spList.Fields.Cast<SPField>().Where(it => it.InternalName == "ID").Select(it => it.Id).ToArray();
 
-            return reqiredFieldIds.Length > 0 ? reqiredFieldIds : idFildIds;
+            return requiredFieldIds.Length > 0 ? requiredFieldIds : idFieldIds;
         }
 
         #endregion
@@ -1169,16 +1169,16 @@ namespace NorraNo
 
             Func<XmlNode, string> funcGetDefaultValue = (xmlNode) =>
             {
-                XmlNode xmlNode__Default =
+                XmlNode xmlNodeDefault =
                         xmlNode.ChildNodes
                             .Cast<XmlNode>()
                             .Where(it4 =>
                                 it4.Name == "Default")
                             .FirstOrDefault();
 
-                if (xmlNode__Default != null)
+                if (xmlNodeDefault != null)
                     return
-                        xmlNode__Default.ChildNodes.Cast<XmlNode>().Select(it5 => it5.Value).FirstOrDefault();
+                        xmlNodeDefault.ChildNodes.Cast<XmlNode>().Select(it5 => it5.Value).FirstOrDefault();
 
                 return null;
             };

@@ -14,13 +14,13 @@ namespace NorraNo
         {
             public static SPListItem ItemAdd(ref SPList spList, ValuesGroup<String, object>[] fields)
             {
-                String spListUrl = spList.ParentWeb.Site.Url;
+                String siteUrl = spList.ParentWeb.Site.Url;
                 Guid spWebGid = spList.ParentWeb.ID;
                 Guid spListGid = spList.ID;
                 SPListItem spListItem = null;
                 while (true)
                 {
-                    using (var spSite = new SPSite(spListUrl))
+                    using (var spSite = new SPSite(siteUrl))
                     using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
@@ -62,13 +62,13 @@ namespace NorraNo
 
             public static void ItemUpdate(ref SPListItem spListItem, ValuesGroup<String, object>[] fields)
             {
-                String spListUrl = spListItem.ParentList.ParentWeb.Site.Url;
+                String siteUrl = spListItem.ParentList.ParentWeb.Site.Url;
                 var spWebGid = spListItem.ParentList.ParentWeb.ID;
                 var listItemId = spListItem.ID;
                 var spListGid = spListItem.ParentList.ID;
                 while (true)
                 {
-                    using (var spSite = new SPSite(spListUrl))
+                    using (var spSite = new SPSite(siteUrl))
                     using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
@@ -102,13 +102,13 @@ namespace NorraNo
 
             public static void ItemDelete(ref SPListItem spListItem)
             {
-                String spListUrl = spListItem.ParentList.ParentWeb.Site.Url;
+                String siteUrl = spListItem.ParentList.ParentWeb.Site.Url;
                 var spWebGid = spListItem.ParentList.ParentWeb.ID;
                 var listItemId = spListItem.ID;
                 var spListGid = spListItem.ParentList.ID;
                 while (true)
                 {
-                    using (var spSite = new SPSite(spListUrl))
+                    using (var spSite = new SPSite(siteUrl))
                     using (var spWeb = spSite.OpenWeb(spWebGid))
                     {
                         spWeb.AllowUnsafeUpdates = true;
